@@ -1,0 +1,34 @@
+using MCSPlatformCommon.Drivers;
+
+namespace PrisaDex.Models
+{
+    public class Ke6221Simulator : Ke622XSimulatorBase
+    {
+        #region Constructors and Destructors
+
+        public Ke6221Simulator(Ke622XSettingsBase settings)
+            : base(settings)
+        {
+            Frequency = 1000;
+            Phase = 180;
+        }
+
+        #endregion
+
+        #region Public properties
+
+        public double Frequency { get; set; }
+
+        public WaveFunction Function { get; set; }
+
+        public double Offset { get; set; }
+
+        public double Phase { get; set; }
+
+        public SourceShape Shape { get; set; }
+
+        public double WaveAmplitude { get; set; }
+
+        #endregion
+    }
+}

@@ -1,0 +1,15 @@
+namespace PrisaDex.Enums
+{
+    using PrisaDex.MLInfrastructure;
+    using System.ComponentModel;
+
+    [Scriptable]
+    public enum DigitalFilterType
+    {
+        [Description("Moving")]
+        Moving,
+
+        [Description("Repeating")]
+        Repeating,
+    }
+}
