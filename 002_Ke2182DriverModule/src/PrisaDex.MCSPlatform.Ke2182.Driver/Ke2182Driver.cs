@@ -323,7 +323,7 @@ namespace PrisaDex
 
             set
             {
-                ThrowIfNotConnecting();
+                ThrowIfNotConnected();
                 if (value < 0.1 || value > 60)
                 {
                     throw new ArgumentOutOfRangeException($"The Nplc must be between {0.1} and {60} power line cycles");
@@ -352,7 +352,7 @@ namespace PrisaDex
 
             set
             {
-                ThrowIfNotConnecting();
+                ThrowIfNotConnected();
                 if ((value < 4) || (value > 8))
                 {
                     throw new ArgumentOutOfRangeException($"The number of display digits must be between {4} and {8} digits.");

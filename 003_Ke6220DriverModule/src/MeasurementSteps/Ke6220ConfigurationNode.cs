@@ -92,13 +92,13 @@ namespace PrisaDex.MeasurementSteps
 
             if (this.Settings.ApplyCurrentAmplitude)
             {
-                command = FormattableString.Invariant($"{this.InstrumentName}.{nameof(IKe6220.CurrentAmplitude)} = {this.Settings.CurrentAmplitude}");
+                command = FormattableString.Invariant($"{this.InstrumentName}.{nameof(Ke6220Driver.CurrentAmplitude)} = {this.Settings.CurrentAmplitude}");
                 sb.Append(ScriptHelpers.Indent(command, currentIndent));
             }
 
             if (this.Settings.ApplyOutputEnabled)
             {
-                command = $"{this.InstrumentName}.{nameof(IKe622X.OutputEnabled)} = {this.Settings.OutputEnabled.ToVb()}";
+                command = $"{this.InstrumentName}.{nameof(Ke622XDriverBase.OutputEnabled)} = {this.Settings.OutputEnabled.ToVb()}";
                 sb.Append(ScriptHelpers.Indent(command, currentIndent));
             }
         }

@@ -96,43 +96,43 @@ namespace PrisaDex.MeasurementSteps
             base.BuildScriptApplySettings(subRoutines, currentIndent);
             if (this.Settings.ApplyFrequency)
             {
-                command = FormattableString.Invariant($"{this.InstrumentName}.{nameof(IKe6221.Frequency)} = {this.Settings.Frequency}");
+                command = FormattableString.Invariant($"{this.InstrumentName}.{nameof(Ke6221Driver.Frequency)} = {this.Settings.Frequency}");
                 sb.Append(ScriptHelpers.Indent(command, currentIndent));
             }
 
             if (this.Settings.ApplyCurrentDcOffset)
             {
-                command = FormattableString.Invariant($"{this.InstrumentName}.{nameof(IKe6221.CurrentDcOffset)} = {this.Settings.CurrentDcOffset}");
+                command = FormattableString.Invariant($"{this.InstrumentName}.{nameof(Ke6221Driver.CurrentDcOffset)} = {this.Settings.CurrentDcOffset}");
                 sb.Append(ScriptHelpers.Indent(command, currentIndent));
             }
 
             if (this.Settings.ApplyPhase)
             {
-                command = FormattableString.Invariant($"{this.InstrumentName}.{nameof(IKe6221.Phase)} = {this.Settings.Phase}");
+                command = FormattableString.Invariant($"{this.InstrumentName}.{nameof(Ke6221Driver.Phase)} = {this.Settings.Phase}");
                 sb.Append(ScriptHelpers.Indent(command, currentIndent));
             }
 
             if (this.Settings.ApplyShape)
             {
-                command = $"{this.InstrumentName}.{nameof(IKe6221.Shape)} = {nameof(SourceShape)}.{this.Settings.Shape}";
+                command = $"{this.InstrumentName}.{nameof(Ke6221Driver.Shape)} = {nameof(SourceShape)}.{this.Settings.Shape}";
                 sb.Append(ScriptHelpers.Indent(command, currentIndent));
             }
 
             if (this.Settings.ApplyAcValueMode)
             {
-                command = $"{this.InstrumentName}.{nameof(IKe6221.AcValueMode)} = {nameof(AcValueMode)}.{this.Settings.AcValueMode}";
+                command = $"{this.InstrumentName}.{nameof(Ke6221Driver.AcValueMode)} = {nameof(AcValueMode)}.{this.Settings.AcValueMode}";
                 sb.Append(ScriptHelpers.Indent(command, currentIndent));
             }
 
             if (this.Settings.ApplyCurrentAmplitude)
             {
-                command = FormattableString.Invariant($"{this.InstrumentName}.{nameof(IKe6221.CurrentAmplitude)} = {this.Settings.CurrentAmplitude}");
+                command = FormattableString.Invariant($"{this.InstrumentName}.{nameof(Ke6221Driver.CurrentAmplitude)} = {this.Settings.CurrentAmplitude}");
                 sb.Append(ScriptHelpers.Indent(command, currentIndent));
             }
 
             if (this.Settings.ApplyOutputEnabled)
             {
-                command = $"{this.InstrumentName}.{nameof(IKe622X.OutputEnabled)} = {this.Settings.OutputEnabled.ToVb()}";
+                command = $"{this.InstrumentName}.{nameof(Ke622XDriverBase.OutputEnabled)} = {this.Settings.OutputEnabled.ToVb()}";
                 sb.Append(ScriptHelpers.Indent(command, currentIndent));
             }
         }

@@ -106,31 +106,31 @@ namespace PrisaDex.MeasurementSteps
 
             if (this.SettingsBase.ApplyRange)
             {
-                command = FormattableString.Invariant($"{this.InstrumentName}.{nameof(IKe622XBase.Range)} = {this.SettingsBase.Range}");
+                command = FormattableString.Invariant($"{this.InstrumentName}.{nameof(Ke622XDriverBase.Range)} = {this.SettingsBase.Range}");
                 sb.Append(ScriptHelpers.Indent(command, currentIndent));
             }
 
             if (this.SettingsBase.ApplyAutoRangeEnabled)
             {
-                command = $"{this.InstrumentName}.{nameof(IKe622XBase.AutoRangeEnabled)} = {this.SettingsBase.AutoRangeEnabled}";
+                command = $"{this.InstrumentName}.{nameof(Ke622XDriverBase.AutoRangeEnabled)} = {this.SettingsBase.AutoRangeEnabled}";
                 sb.Append(ScriptHelpers.Indent(command, currentIndent));
             }
 
             if (this.SettingsBase.ApplyLowToEarthGround)
             {
-                command = $"{this.InstrumentName}.{nameof(IKe622XBase.LowToEarthGround)} = {this.SettingsBase.LowToEarthGround}";
+                command = $"{this.InstrumentName}.{nameof(Ke622XDriverBase.LowToEarthGround)} = {this.SettingsBase.LowToEarthGround}";
                 sb.Append(ScriptHelpers.Indent(command, currentIndent));
             }
 
             if (this.SettingsBase.ApplyTriaxInnerShield)
             {
-                command = $"{this.InstrumentName}.{nameof(IKe622XBase.TriaxInnerShield)} = {nameof(TriaxInnerShield)}.{this.SettingsBase.TriaxInnerShield}";
+                command = $"{this.InstrumentName}.{nameof(Ke622XDriverBase.TriaxInnerShield)} = {nameof(TriaxInnerShield)}.{this.SettingsBase.TriaxInnerShield}";
                 sb.Append(ScriptHelpers.Indent(command, currentIndent));
             }
 
             if (this.SettingsBase.ApplyVoltageCompliance)
             {
-                command = FormattableString.Invariant($"{this.InstrumentName}.{nameof(IKe622XBase.VoltageCompliance)} = {this.SettingsBase.VoltageCompliance}");
+                command = FormattableString.Invariant($"{this.InstrumentName}.{nameof(Ke622XDriverBase.VoltageCompliance)} = {this.SettingsBase.VoltageCompliance}");
                 sb.Append(ScriptHelpers.Indent(command, currentIndent));
             }
         }

@@ -19,7 +19,7 @@ namespace PrisaDex.Models
 
         public double Frequency { get; set; }
 
-        public WaveFunction Function { get; set; }
+        public SourceShape Function { get; set; }
 
         public double Offset { get; set; }
 

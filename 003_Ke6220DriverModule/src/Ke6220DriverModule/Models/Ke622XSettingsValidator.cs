@@ -55,7 +55,7 @@ namespace PrisaDex.Models
             })
                 .Must(s =>
                 {
-                    var currentAmplitude = s.Shape == SourceShape.AcCurrent && s.AcValueMode == AcValueMode.Rms
+                    var currentAmplitude = s.Shape == SourceShape.Sine && s.AcValueMode == AcValueMode.Rms
                         ? MathHelper.FromRms(s.CurrentAmplitude)
                         : s.CurrentAmplitude;
 
@@ -74,7 +74,7 @@ namespace PrisaDex.Models
             })
                 .Must(s =>
                 {
-                    var currentAmplitude = s.Shape == SourceShape.AcCurrent && s.AcValueMode == AcValueMode.Rms
+                    var currentAmplitude = s.Shape == SourceShape.Sine && s.AcValueMode == AcValueMode.Rms
                         ? MathHelper.FromRms(s.CurrentAmplitude)
                         : s.CurrentAmplitude;
 

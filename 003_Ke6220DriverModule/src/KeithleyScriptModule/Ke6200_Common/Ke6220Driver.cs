@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Collections.Generic;
 using PrisaDex.Models;
 using PrisaDex.MLInfrastructure;
@@ -208,6 +209,19 @@ namespace PrisaDex
 				public void Current(double currentInAmps, double frequencyInHz, double dcOffsetInAmps, double phaseInDegrees)
 				{
 						throw new NotSupportedException();
+				}
+
+				protected override void DoFinishOperations(CancellationToken cancellationToken)
+				{
+						if (Ke6220Settings.ApplyCurrentAmplitudeAtFinish)
+						{
+								CurrentAmplitude = Ke6220Settings.CurrentAmplitudeAtFinish;
+						}
+
+						if (Ke6220Settings.ApplyOutputEnabledAtFinish)
+						{
+								OutputEnabled = Ke6220Settings.OutputEnabledAtFinish;
+						}
 				}
 
 				protected override void ApplySettings()

@@ -6,6 +6,7 @@ using MCSPlatformCommon.DataFeed;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Communicators;
 using System;
+using System.Threading;
 using FluentValidation;
 using FluentValidation.Results;
 using PrisaDex.MLInfrastructure.Interfaces;
@@ -136,13 +137,13 @@ namespace PrisaDex
 				public DataChannel FrequencyDataChannel { get; private set; }
 
 				[Scriptable]
-				public WaveFunction Function
+				public SourceShape Function
 				{
 						get
 						{
 								ThrowIfNotConnected();
 
-								return IsSimulated ? Simulator.Function : Query<string>("SOURce:WAVE:FUNCtion?").FromScpi<WaveFunction>();
+								return IsSimulated ? Simulator.Function : Query<string>("SOURce:WAVE:FUNCtion?").FromScpi<SourceShape>();
 						}
 						set
 						{
@@ -154,7 +155,7 @@ namespace PrisaDex
 								{
 										Simulator.Function = value;
 								}
-								else if (value == WaveFunction.None)
+								else if (value == SourceShape.Dc)
 								{
 										// Ignore
 										return;
@@ -241,7 +242,7 @@ namespace PrisaDex
 
 								ShapeDataChannel.UpdateCurrentValue(value.ToString());
 
-								if (value == SourceShape.None)
+								if (value == SourceShape.Dc)
 								{
 										return;
 								}
@@ -256,7 +257,7 @@ namespace PrisaDex
 						{
 								return new List<SourceShape>
 								{
-										SourceShape.None,
+										SourceShape.Dc,
 										SourceShape.Sine,
 										SourceShape.Triangle,
 										SourceShape.Square
@@ -340,7 +341,7 @@ namespace PrisaDex
 				public void Current(double currentInAmps)
 				{
 						OutputEnabled = false;
-						Shape = SourceShape.None;
+						Shape = SourceShape.Dc;
 						CurrentAmplitude = currentInAmps;
 						OutputEnabled = true;
 				}
@@ -366,7 +367,7 @@ namespace PrisaDex
 						}
 
 						// Only initiate if shape
-						if (value && Shape != SourceShape.None)
+						if (value && Shape != SourceShape.Dc)
 						{
 								InitiateWave();
 						}
@@ -389,6 +390,19 @@ namespace PrisaDex
 				public bool IsArmed()
 				{
 						return Query("SOURce:WAVE:ARM?").FromScpi();
+				}
+
+				protected override void DoFinishOperations(CancellationToken cancellationToken)
+				{
+						if (Ke6221Settings.ApplyCurrentAmplitudeAtFinish)
+						{
+								CurrentAmplitude = Ke6221Settings.CurrentAmplitudeAtFinish;
+						}
+
+						if (Ke6221Settings.ApplyOutputEnabledAtFinish)
+						{
+								OutputEnabled = Ke6221Settings.OutputEnabledAtFinish;
+						}
 				}
 
 				protected override void ApplySettings()

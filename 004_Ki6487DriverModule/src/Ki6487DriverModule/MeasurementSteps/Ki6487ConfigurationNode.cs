@@ -2,7 +2,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
 using FluentValidation.Results;
-using PrisaDex.Keithley6487.Driver;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MeasurementSteps.Validators;

@@ -42,7 +42,7 @@ namespace PrisaDex.Models
 			this.DigitalFilterEnabled = false;
 			this.DigitalFilterCount = 10;
 			this.DigitalFilterType = PrisaDex.DigitalFilterType.Moving;
-			this.MeasureFunction = MeasureFunction.DcCurrent;
+			this.MeasureFunction = MeasureFunction.Current;
 			this.CurrentMeasurementRange = double.NaN;
 			this.VoltageAmplitude = 0.0;
 			this.VoltageSourceRangeInVolts = 10.0;

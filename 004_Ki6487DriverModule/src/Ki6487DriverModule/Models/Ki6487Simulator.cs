@@ -14,7 +14,7 @@ namespace PrisaDex.Models
 		public Ki6487Simulator(Ki6487Settings settings)
 		{
 			this.settings = settings;
-			this.MeasureFunction = MeasureFunction.DcCurrent;
+			this.MeasureFunction = MeasureFunction.Current;
 			this.CurrentMeasurementAutoRangeEnabled = true;
 		}
 
@@ -91,7 +91,7 @@ namespace PrisaDex.Models
 		{
 			this.MeasuredAmplitude = this.GetNewMeasuredAmplitude();
 			var random = this.MeasuredAmplitude + this.GetNoise(this.MeasuredAmplitude * 0.001);
-			if (this.MeasureFunction == MeasureFunction.DcCurrent)
+			if (this.MeasureFunction == MeasureFunction.Current)
 			{
 				return random;
 			}

@@ -196,7 +196,7 @@ namespace PrisaDex.ViewModels
 
                 if (!CheckForFaults())
                 {
-                    var measure = model.MeasureFunction == MeasureFunction.DcCurrent ? "Current" : "Resistance";
+                    var measure = model.MeasureFunction == MeasureFunction.Current ? "Current" : "Resistance";
                     MonitorPaneTemplate.Status = measure;
                 }
             }
@@ -215,13 +215,13 @@ namespace PrisaDex.ViewModels
 
                     bool GetStatusString()
                     {
-                        if ((status & Ki6487Driver.MeasurementStatusRegisterFlags.ComplianceTripped) > 0)
+                        if ((status & Ki6487Driver.MeasurementStatusRegisterFlags.Compliance) > 0)
                         {
                             MonitorPaneTemplate.Status = "Compliance";
                             return true;
                         }
 
-                        if ((status & Ki6487Driver.MeasurementStatusRegisterFlags.InputOvervoltage) > 0)
+                        if ((status & Ki6487Driver.MeasurementStatusRegisterFlags.OverVoltageProtection) > 0)
                         {
                             MonitorPaneTemplate.Status = "Input Overvoltage";
                             return true;
@@ -233,25 +233,25 @@ namespace PrisaDex.ViewModels
                             return true;
                         }
 
-                        if ((status & Ki6487Driver.MeasurementStatusRegisterFlags.LowLimit1) > 0)
+                        if ((status & Ki6487Driver.MeasurementStatusRegisterFlags.LowLimit1Fail) > 0)
                         {
                             MonitorPaneTemplate.Status = "Low Limit 1";
                             return true;
                         }
 
-                        if ((status & Ki6487Driver.MeasurementStatusRegisterFlags.HighLimit1) > 0)
+                        if ((status & Ki6487Driver.MeasurementStatusRegisterFlags.HighLimit1Fail) > 0)
                         {
                             MonitorPaneTemplate.Status = "High Limit 1";
                             return true;
                         }
 
-                        if ((status & Ki6487Driver.MeasurementStatusRegisterFlags.LowLimit2) > 0)
+                        if ((status & Ki6487Driver.MeasurementStatusRegisterFlags.LowLimit2Fail) > 0)
                         {
                             MonitorPaneTemplate.Status = "Low Limit 2";
                             return true;
                         }
 
-                        if ((status & Ki6487Driver.MeasurementStatusRegisterFlags.HighLimit2) > 0)
+                        if ((status & Ki6487Driver.MeasurementStatusRegisterFlags.HighLimit2Fail) > 0)
                         {
                             MonitorPaneTemplate.Status = "High Limit 2";
                             return true;

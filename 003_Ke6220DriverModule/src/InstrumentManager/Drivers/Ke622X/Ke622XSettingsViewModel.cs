@@ -27,9 +27,9 @@ namespace PrisaDex.ViewModels
             AvailableOutputShapes = new List<KeyValuePair<string, Enum>>
             {
                 new KeyValuePair<string, Enum>(SourceShape.Dc.GetDescription(), SourceShape.Dc),
-                new KeyValuePair<string, Enum>("Sine", SourceShape.Sinusoid),
-                new KeyValuePair<string, Enum>(SourceShape.PositiveSquare.GetDescription(), SourceShape.PositiveSquare),
-                new KeyValuePair<string, Enum>(SourceShape.NegativeSquare.GetDescription(), SourceShape.NegativeSquare)
+                new KeyValuePair<string, Enum>("Sine", SourceShape.Sine),
+                new KeyValuePair<string, Enum>(SourceShape.Triangle.GetDescription(), SourceShape.Triangle),
+                new KeyValuePair<string, Enum>(SourceShape.Square.GetDescription(), SourceShape.Square)
             };
 
             AvailableAcValueModes = typeof(AcValueMode).ToKeyValueList();
@@ -169,7 +169,7 @@ namespace PrisaDex.ViewModels
         }
         public bool SetAcValueMode
         {
-            get => ApplyAcValueMode && (OutputShape == SourceShape.Sinusoid || OutputShape == SourceShape.Sinusoid);
+            get => ApplyAcValueMode && (OutputShape == SourceShape.Sine || OutputShape == SourceShape.Sine);
         }
         public bool ApplyPhase
         {

@@ -6,7 +6,6 @@ using PrisaDex.MLInfrastructure.PrismExtensions;
 using PrisaDex.ViewModels;
 using MCSPlatformCommon.Interfaces;
 using Prism.Events;
-using PrisaDex.Keithley6487.Driver;
 
 namespace PrisaDex.MeasurementSteps.ViewModels
 {

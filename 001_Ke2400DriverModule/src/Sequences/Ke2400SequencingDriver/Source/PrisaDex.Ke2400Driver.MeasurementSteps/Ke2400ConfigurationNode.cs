@@ -4,7 +4,6 @@ using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MeasurementSteps.Validators;
 using PrisaDex.Models;
-using PrisaDex.Validations;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Models;
 using System;
@@ -139,75 +138,75 @@ namespace PrisaDex.MeasurementSteps
 
             if (Settings.ApplySourceMode)
             {
-                scriptLine = $"{InstrumentName}.{nameof(DataDictionary.SourceMode)} = {nameof(DataDictionary.SourceMode)}.{Settings.SourceMode}";
+                scriptLine = $"{InstrumentName}.{nameof(Ke2400Driver.SourceMode)} = {nameof(Ke2400Driver.SourceMode)}.{Settings.SourceMode}";
                 sb.Append(ScriptGenerator.ScriptHelpers.Indent(scriptLine, currentIndent));
             }
             if (Settings.ApplyMeasureFunction)
             {
-                scriptLine = $"{InstrumentName}.{nameof(DataDictionary.MeasureFunction)} = {nameof(DataDictionary.MeasureFunction)}.{Settings.MeasureFunction}";
+                scriptLine = $"{InstrumentName}.{nameof(Ke2400Driver.MeasureFunction)} = {nameof(Ke2400Driver.MeasureFunction)}.{Settings.MeasureFunction}";
                 sb.Append(ScriptGenerator.ScriptHelpers.Indent(scriptLine, currentIndent));
             }
             if (Settings.ApplyTerminals)
             {
-                scriptLine = $"{InstrumentName}.{nameof(DataDictionary.Terminals)} = {nameof(DataDictionary.Terminals)}.{Settings.Terminals}";
+                scriptLine = $"{InstrumentName}.{nameof(Ke2400Driver.Terminals)} = {nameof(Ke2400Driver.Terminals)}.{Settings.Terminals}";
                 sb.Append(ScriptGenerator.ScriptHelpers.Indent(scriptLine, currentIndent));
             }
             if (Settings.ApplyComplianceCurrent)
             {
-                scriptLine = FormattableString.Invariant($"{InstrumentName}.{nameof(DataDictionary.ComplianceCurrent)} = {Settings.ComplianceCurrent}");
+                scriptLine = FormattableString.Invariant($"{InstrumentName}.{nameof(Ke2400Driver.ComplianceCurrent)} = {Settings.ComplianceCurrent}");
                 sb.Append(ScriptGenerator.ScriptHelpers.Indent(scriptLine, currentIndent));
             }
             if (Settings.ApplyComplianceVoltage)
             {
-                scriptLine = FormattableString.Invariant($"{InstrumentName}.{nameof(DataDictionary.ComplianceVoltage)} = {Settings.ComplianceVoltage}");
+                scriptLine = FormattableString.Invariant($"{InstrumentName}.{nameof(Ke2400Driver.ComplianceVoltage)} = {Settings.ComplianceVoltage}");
                 sb.Append(ScriptGenerator.ScriptHelpers.Indent(scriptLine, currentIndent));
             }
             if (Settings.ApplyMeasureCurrentRange)
             {
                 scriptLine = Settings.MeasureCurrentAutoRangeEnabled
-                    ? $"{InstrumentName}.{nameof(DataDictionary.MeasureCurrentAutoRangeEnabled)} = True"
-                    : FormattableString.Invariant($"{InstrumentName}.{nameof(DataDictionary.MeasureCurrentRange)} = {Settings.MeasureCurrentRange}");
+                    ? $"{InstrumentName}.{nameof(Ke2400Driver.MeasureCurrentAutoRangeEnabled)} = True"
+                    : FormattableString.Invariant($"{InstrumentName}.{nameof(Ke2400Driver.MeasureCurrentRange)} = {Settings.MeasureCurrentRange}");
                 sb.Append(ScriptGenerator.ScriptHelpers.Indent(scriptLine, currentIndent));
             }
             if (Settings.ApplySourceCurrentRange)
             {
                 scriptLine = Settings.SourceCurrentAutoRangeEnabled
-                    ? $"{InstrumentName}.{nameof(DataDictionary.SourceCurrentAutoRangeEnabled)} = True"
-                    : FormattableString.Invariant($"{InstrumentName}.{nameof(DataDictionary.SourceCurrentRange)} = {Settings.SourceCurrentRange}");
+                    ? $"{InstrumentName}.{nameof(Ke2400Driver.SourceCurrentAutoRangeEnabled)} = True"
+                    : FormattableString.Invariant($"{InstrumentName}.{nameof(Ke2400Driver.SourceCurrentRange)} = {Settings.SourceCurrentRange}");
                 sb.Append(ScriptGenerator.ScriptHelpers.Indent(scriptLine, currentIndent));
             }
             if (Settings.ApplyCurrentAmplitude)
             {
-                scriptLine = FormattableString.Invariant($"{InstrumentName}.{nameof(DataDictionary.CurrentAmplitude)} = {Settings.CurrentAmplitude}");
+                scriptLine = FormattableString.Invariant($"{InstrumentName}.{nameof(Ke2400Driver.CurrentAmplitude)} = {Settings.CurrentAmplitude}");
                 sb.Append(ScriptGenerator.ScriptHelpers.Indent(scriptLine, currentIndent));
             }
             if (Settings.ApplyMeasureVoltageRange)
             {
                 scriptLine = Settings.MeasureVoltageAutoRangeEnabled
-                    ? $"{InstrumentName}.{nameof(DataDictionary.MeasureVoltageAutoRangeEnabled)} = True"
-                    : FormattableString.Invariant($"{InstrumentName}.{nameof(DataDictionary.MeasureVoltageRange)} = {Settings.MeasureVoltageRange}");
+                    ? $"{InstrumentName}.{nameof(Ke2400Driver.MeasureVoltageAutoRangeEnabled)} = True"
+                    : FormattableString.Invariant($"{InstrumentName}.{nameof(Ke2400Driver.MeasureVoltageRange)} = {Settings.MeasureVoltageRange}");
                 sb.Append(ScriptGenerator.ScriptHelpers.Indent(scriptLine, currentIndent));
             }
             if (Settings.ApplySourceVoltageRange)
             {
                 scriptLine = Settings.SourceVoltageAutoRangeEnabled
-                    ? $"{InstrumentName}.{nameof(DataDictionary.SourceVoltageAutoRangeEnabled)} = True"
-                    : FormattableString.Invariant($"{InstrumentName}.{nameof(DataDictionary.SourceVoltageRange)} = {Settings.SourceVoltageRange}");
+                    ? $"{InstrumentName}.{nameof(Ke2400Driver.SourceVoltageAutoRangeEnabled)} = True"
+                    : FormattableString.Invariant($"{InstrumentName}.{nameof(Ke2400Driver.SourceVoltageRange)} = {Settings.SourceVoltageRange}");
                 sb.Append(ScriptGenerator.ScriptHelpers.Indent(scriptLine, currentIndent));
             }
             if (Settings.ApplyVoltageAmplitude)
             {
-                scriptLine = FormattableString.Invariant($"{InstrumentName}.{nameof(DataDictionary.VoltageAmplitude)} = {Settings.VoltageAmplitude}");
+                scriptLine = FormattableString.Invariant($"{InstrumentName}.{nameof(Ke2400Driver.VoltageAmplitude)} = {Settings.VoltageAmplitude}");
                 sb.Append(ScriptGenerator.ScriptHelpers.Indent(scriptLine, currentIndent));
             }
             if (Settings.ApplyVoltageProtectionLimit)
             {
-                scriptLine = FormattableString.Invariant($"{InstrumentName}.{nameof(DataDictionary.VoltageProtectionLimit)} = {Settings.VoltageProtectionLimit}");
+                scriptLine = FormattableString.Invariant($"{InstrumentName}.{nameof(Ke2400Driver.VoltageProtectionLimit)} = {Settings.VoltageProtectionLimit}");
                 sb.Append(ScriptGenerator.ScriptHelpers.Indent(scriptLine, currentIndent));
             }
             if (Settings.ApplyOutputEnabled)
             {
-                scriptLine = $"{InstrumentName}.{nameof(DataDictionary.OutputEnabled)} = {ScpiUtilities.ToVb(Settings.OutputEnabled)}";
+                scriptLine = $"{InstrumentName}.{nameof(Ke2400Driver.OutputEnabled)} = {ScpiUtilities.ToVb(Settings.OutputEnabled)}";
                 sb.Append(ScriptGenerator.ScriptHelpers.Indent(scriptLine, currentIndent));
             }
         }

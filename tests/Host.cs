@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using MCSPlatformCommon.Communicators;
+using MCSPlatformCommon.DataFeed;
+using MCSPlatformCommon.Drivers;
+using MCSPlatformCommon.Interfaces;
+using MCSPlatformCommon.Settings;
+using PrisaDex.MCSPlatform.Interfaces;
+using PrisaDex.MCSPlatform.Sequence.Interfaces;
+using PrisaDex.MCSPlatform.Sequence.Models;
+using PrisaDex.MLInfrastructure.Interfaces;
+using Prism.Events;
+using Prism.Ioc;
+using Prism.Modularity;
+using Prism.Regions;
+
+namespace KeithleyDrivers.Tests
+{
+    /// <summary> Does the host's part: the container with the host's services, and the started modules. </summary>
+    public sealed class Host
+    {
+        public Host(params IModule[] modules)
+        {
+            Register<IDriverRegistry>(Drivers);
+            // Mono cannot load a node registry (its members take WPF images): RegisterNodes fails before it is used.
+            Register<IGeneratedSequenceNodeRegistry>(null);
+            Register<IDataFeedEngine>(DataFeed);
+            Register<IUserPreferences>(new UserPreferences());
+            Register<ILoggerFacade>(new ConsoleLogger());
+            Register<ICommunicator>(new Communicator());
+            Register<IEventAggregator>(new EventAggregator());
+            Register<IGlobalExecutionService>(new GlobalExecutionService());
+            Register<IHelpService>(new HelpService());
+            Register<IRegionManager>(Regions);
+            ContainerLocator.Container = Container;
+            foreach (var module in modules)
+            {
+                try
+                {
+                    module.OnInitialized(Container);
+                }
+                catch (Exception e) when (e.Message.Contains("PresentationFramework"))
+                {
+                    // The node registration, last in OnInitialized, needs WPF, which Mono lacks.
+                }
+            }
+        }
+
+        public ContainerExtension Container { get; } = new ContainerExtension();
+
+        public DriverRegistry Drivers { get; } = new DriverRegistry();
+
+        public DataFeedEngine DataFeed { get; } = new DataFeedEngine();
+
+        public RecordingRegionManager Regions { get; } = new RecordingRegionManager();
+
+        public T Resolve<T>() => Container.Resolve<T>();
+
+        private void Register<T>(T instance) => Container.RegisterInstance(typeof(T), instance);
+    }
+}
