@@ -315,15 +315,16 @@ namespace MCSPlatformCommon.Drivers
 
     public class MonitorPaneTemplateService : IMonitorPaneTemplateService
     {
-        private readonly Dictionary<string, IMonitorPaneTemplate> templates = new Dictionary<string, IMonitorPaneTemplate>();
+        /// <summary> The panes, by id. </summary>
+        public Dictionary<string, IMonitorPaneTemplate> Templates { get; } = new Dictionary<string, IMonitorPaneTemplate>();
 
         public string AddTemplate(InstrumentDriverBase driver)
         {
             var id = Guid.NewGuid().ToString();
-            templates[id] = new MonitorPaneTemplate(driver);
+            Templates[id] = new MonitorPaneTemplate(driver);
             return id;
         }
 
-        public IMonitorPaneTemplate GetTemplate(string id) => templates[id];
+        public IMonitorPaneTemplate GetTemplate(string id) => Templates[id];
     }
 }
