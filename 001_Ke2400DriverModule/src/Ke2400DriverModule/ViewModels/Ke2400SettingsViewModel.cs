@@ -636,7 +636,7 @@ namespace PrisaDex.ViewModels
         new("100 µA", 1.05E-04),
         new("1 mA", 1.05E-03),
         new("10 mA", 1.05E-02),
-        new("100 mA", 1.005E-01),
+        new("100 mA", 1.05E-01),
         new("1 A", 1.05E+00)
       };
 
