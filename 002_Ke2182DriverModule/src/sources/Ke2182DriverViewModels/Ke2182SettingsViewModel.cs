@@ -147,6 +147,7 @@ namespace PrisaDex.ViewModels
 				}
 
 				Settings.DisplayDigits = value;
+				Settings.ValidateModel();
 				this.RaisePropertyChanged(nameof(DisplayDigits));
 			}
 		}
