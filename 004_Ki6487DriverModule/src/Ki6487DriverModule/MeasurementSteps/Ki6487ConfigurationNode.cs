@@ -124,7 +124,7 @@ namespace PrisaDex.MeasurementSteps
 
         public bool Equals(Ki6487ConfigurationNode other)
         {
-            return base.Equals(other);
+            return Equals((Node)other);
         }
 
         protected void BuildScriptApplySettings(StringBuilder subRoutines, ushort currentIndent)

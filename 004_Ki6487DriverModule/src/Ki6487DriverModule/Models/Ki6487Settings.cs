@@ -35,9 +35,9 @@ namespace PrisaDex.Models
 
 		public Ki6487Settings()
 		{
-			this.SetupDefaultCommunicationInterfaces();
 			this.Name = DriverName;
 			this.CommunicationLoggerName = "KI6487CommunicationLogger";
+			this.SetupDefaultCommunicationInterfaces();
 			this.EnableAnalogFilterDamping = true;
 			this.DigitalFilterEnabled = false;
 			this.DigitalFilterCount = 10;

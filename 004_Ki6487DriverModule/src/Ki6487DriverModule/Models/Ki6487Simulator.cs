@@ -30,7 +30,7 @@ namespace PrisaDex.Models
 			{ 
 				if (this.CurrentMeasurementAutoRangeEnabled)
 				{
-					var autoRangeValue = Ki6487Settings.CurrentMeasurementRanges.Last();
+					var autoRangeValue = Ki6487Settings.CurrentMeasurementRanges.First();
 					var measuredAbsoluteValue = Math.Abs(this.MeasuredAmplitude);
 					if (measuredAbsoluteValue < autoRangeValue)
 					{
@@ -106,7 +106,7 @@ namespace PrisaDex.Models
 
 		private double GetNewMeasuredAmplitude()
 		{
-			return this.GetRandomDouble(-this.CurrentMeasurementRange, this.CurrentMeasurementRange);
+			return this.GetRandomDouble(0.0, this.CurrentMeasurementRange);
 		}
 
 		private double GetNoise(double maxValue = 0.005)
