@@ -38,6 +38,8 @@ namespace PrisaDex.MeasurementSteps
             set
             {
                 this.settings = value;
+                this.ChildModels.Clear();
+                this.ChildModels.Add(value);
                 this.RaisePropertyChanged(nameof(this.Settings));
             }
         }

@@ -29,7 +29,7 @@ namespace PrisaDex.Models
         /// <summary>
         /// The upper limit of the valid DC current. The value is 105 mAmps.
         /// </summary>
-        public const double DcCurrentLimit = 1.05 * 10e-1;
+        public const double DcCurrentLimit = 1.05 * 10e-2;
 
         /// <summary>
         /// The valid values for the current range.
@@ -44,7 +44,7 @@ namespace PrisaDex.Models
             2.0 * 10e-5,
             2.0 * 10e-4,
             2.0 * 10e-3,
-            1.0 * 10e-1
+            1.0 * 10e-2
         };
 
         /// <summary>

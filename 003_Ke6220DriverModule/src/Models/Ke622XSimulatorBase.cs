@@ -63,9 +63,9 @@ namespace PrisaDex.Models
                 {
                     var newRange = Ke622XSettingsBase.ValidCurrentRanges.Last();
 
-                    if (this.CurrentAmplitude < newRange)
+                    if (Math.Abs(this.CurrentAmplitude) < newRange)
                     {
-                        newRange = Ke622XSettingsBase.ValidCurrentRanges.FirstOrDefault(r => r >= this.CurrentAmplitude);
+                        newRange = Ke622XSettingsBase.ValidCurrentRanges.FirstOrDefault(r => r >= Math.Abs(this.CurrentAmplitude));
                     }
 
                     this.range = newRange;

@@ -169,7 +169,7 @@ namespace PrisaDex.ViewModels
         }
         public bool SetAcValueMode
         {
-            get => ApplyAcValueMode && (OutputShape == SourceShape.Sine || OutputShape == SourceShape.Sine);
+            get => ApplyAcValueMode && OutputShape == SourceShape.Sine;
         }
         public bool ApplyPhase
         {
