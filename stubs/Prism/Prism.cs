@@ -144,15 +144,13 @@ namespace Prism.Regions
 
     /// <summary>
     /// Navigates to a view by its class name: the view is built by the container (its constructor takes the
-    /// view model), and its view model's OnNavigatedTo gets the parameters. The last view shown in each region is kept.
+    /// view model), and its view model's OnNavigatedTo gets the parameters.
     /// </summary>
     public class RegionManager : IRegionManager
     {
         private readonly IContainerProvider container;
 
         public RegionManager(IContainerProvider container) => this.container = container;
-
-        public Dictionary<string, object> ActiveViews { get; } = new Dictionary<string, object>();
 
         public void RequestNavigate(string regionName, string target, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters)
         {
@@ -167,7 +165,6 @@ namespace Prism.Regions
             var view = container.Resolve(viewType);
             var viewModel = view.GetType().GetProperty("DataContext")?.GetValue(view) ?? view;
             viewModel.GetType().GetMethod("OnNavigatedTo", new[] { typeof(NavigationContext) })?.Invoke(viewModel, new object[] { context });
-            ActiveViews[regionName] = view;
             navigationCallback?.Invoke(new NavigationResult(context, true));
         }
     }
