@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using MCSPlatformCommon.Communicators;
 using MCSPlatformCommon.DataFeed;
 using MCSPlatformCommon.Drivers;
@@ -7,7 +6,6 @@ using MCSPlatformCommon.Interfaces;
 using MCSPlatformCommon.Settings;
 using PrisaDex.MCSPlatform.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
-using PrisaDex.MCSPlatform.Sequence.Models;
 using PrisaDex.MLInfrastructure.Interfaces;
 using Prism.Events;
 using Prism.Ioc;
@@ -55,6 +53,15 @@ namespace KeithleyDrivers.Tests
         public RecordingRegionManager Regions { get; } = new RecordingRegionManager();
 
         public T Resolve<T>() => Container.Resolve<T>();
+
+        /// <summary> Builds the driver through its module's registration on settings that choose the simulator, gives it a pane and connects it. </summary>
+        public TDriver Connected<TDriver>(string driverName, DeviceSettings settings) where TDriver : InstrumentDriverBase
+        {
+            var driver = (TDriver)Drivers.Create(driverName, settings.Simulated());
+            MonitorPane.Attach(driver);
+            driver.Connected = true;
+            return driver;
+        }
 
         private void Register<T>(T instance) => Container.RegisterInstance(typeof(T), instance);
     }

@@ -21,13 +21,8 @@ namespace KeithleyDrivers.Tests
     {
         private readonly Host host = new Host(new Ke2182Module());
 
-        private Ke2182Driver ConnectedDriver(Ke2182Settings settings = null)
-        {
-            var driver = (Ke2182Driver)host.Drivers.Create("KI2182", (settings ?? new Ke2182Settings()).Simulated());
-            MonitorPane.Attach(driver);
-            driver.Connected = true;
-            return driver;
-        }
+        private Ke2182Driver ConnectedDriver(Ke2182Settings settings = null) =>
+            host.Connected<Ke2182Driver>("KI2182", settings ?? new Ke2182Settings());
 
         private Ke2182SettingsViewModel EditorOf(Ke2182Settings settings)
         {

@@ -22,13 +22,8 @@ namespace KeithleyDrivers.Tests
     {
         private readonly Host host = new Host(new Ke2400Module());
 
-        private Ke2400Driver ConnectedDriver(Ke2400Settings settings = null)
-        {
-            var driver = (Ke2400Driver)host.Drivers.Create("KI2400", (settings ?? new Ke2400Settings()).Simulated());
-            MonitorPane.Attach(driver);
-            driver.Connected = true;
-            return driver;
-        }
+        private Ke2400Driver ConnectedDriver(Ke2400Settings settings = null) =>
+            host.Connected<Ke2400Driver>("KI2400", settings ?? new Ke2400Settings());
 
         // ---- 1. Module start
 

@@ -22,13 +22,6 @@ namespace KeithleyDrivers.Tests
     {
         private readonly Host host = new Host(new Ke6220Module());
 
-        private T Connected<T>(string driverName, Ke622XSettingsBase settings) where T : Ke622XDriverBase
-        {
-            var driver = (T)host.Drivers.Create(driverName, settings.Simulated());
-            MonitorPane.Attach(driver);
-            driver.Connected = true;
-            return driver;
-        }
 
         private static Ke622XSettingsBase NewSettings(bool ac) => ac ? (Ke622XSettingsBase)new Ke6221Settings() : new Ke6220Settings();
 
@@ -157,7 +150,7 @@ namespace KeithleyDrivers.Tests
         [Fact]
         public void Ke6221ConnectAppliesItsAcSettings()
         {
-            var driver = Connected<Ke6221Driver>("KI6221", new Ke6221Settings
+            var driver = host.Connected<Ke6221Driver>("KI6221", new Ke6221Settings
             {
                 ApplyFrequency = true, Frequency = 2000, ApplyCurrentDcOffset = true, CurrentDcOffset = 1e-3, ApplyPhase = true, Phase = 90,
                 ApplyShape = true, Shape = SourceShape.Sine, ApplyAcValueMode = true, AcValueMode = AcValueMode.Rms,
@@ -180,7 +173,7 @@ namespace KeithleyDrivers.Tests
         [Fact]
         public void Ke6220ScriptedControlReachesTheSimulatedInstrument()
         {
-            var driver = Connected<Ke6220Driver>("KI6220", new Ke6220Settings());
+            var driver = host.Connected<Ke6220Driver>("KI6220", new Ke6220Settings());
             driver.CurrentAmplitude = 0.5;
             Assert.Equal(0.105, driver.CurrentAmplitude, 15);
             driver.CurrentAmplitude = -0.5;
@@ -211,7 +204,7 @@ namespace KeithleyDrivers.Tests
         [InlineData(2e-9, true, -0.105, 0.1)]
         public void RangeSnapsToTheValidRanges(double range, bool autoRange, double amplitude, double expected)
         {
-            var driver = Connected<Ke6220Driver>("KI6220", new Ke6220Settings());
+            var driver = host.Connected<Ke6220Driver>("KI6220", new Ke6220Settings());
             driver.Range = range;
             driver.AutoRangeEnabled = autoRange;
             driver.CurrentAmplitude = amplitude;
@@ -221,7 +214,7 @@ namespace KeithleyDrivers.Tests
         [Fact]
         public void Ke6221ScriptedControlSetsTheWaveAndTheDcCurrent()
         {
-            var driver = Connected<Ke6221Driver>("KI6221", new Ke6221Settings());
+            var driver = host.Connected<Ke6221Driver>("KI6221", new Ke6221Settings());
             driver.Current(0.01, 2000, 1e-3, 90);
             Assert.Equal(SourceShape.Sine, driver.Shape);
             Assert.Equal(0.01, driver.CurrentAmplitude);
@@ -253,7 +246,7 @@ namespace KeithleyDrivers.Tests
             settings.ApplyOutputEnabledAtFinish = applyOutput;
             settings.ApplyCurrentAmplitudeAtFinish = applyAmplitude;
             settings.CurrentAmplitudeAtFinish = 2e-3;
-            var driver = Connected<Ke622XDriverBase>(driverName, settings);
+            var driver = host.Connected<Ke622XDriverBase>(driverName, settings);
 
             var finish = driver.GetFinishOperation();
             Assert.Equal(description, finish.Description);

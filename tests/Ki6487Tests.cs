@@ -24,13 +24,8 @@ namespace KeithleyDrivers.Tests
     {
         private readonly Host host = new Host(new Ki6487Module());
 
-        private Ki6487Driver ConnectedDriver(Ki6487Settings settings = null)
-        {
-            var driver = (Ki6487Driver)host.Drivers.Create("KI6487", (settings ?? new Ki6487Settings()).Simulated());
-            MonitorPane.Attach(driver);
-            driver.Connected = true;
-            return driver;
-        }
+        private Ki6487Driver ConnectedDriver(Ki6487Settings settings = null) =>
+            host.Connected<Ki6487Driver>("KI6487", settings ?? new Ki6487Settings());
 
         [Fact]
         public void ModuleStartRegistersTheDriverAndTheNodeTypes()
