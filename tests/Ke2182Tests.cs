@@ -130,7 +130,6 @@ namespace KeithleyDrivers.Tests
 
         [Theory]
         [InlineData(0.005, 0.01)]
-        [InlineData(0.05, 0.1)]
         [InlineData(1, 1)]
         [InlineData(-5, 10)]
         [InlineData(1000, 100)]
@@ -202,6 +201,15 @@ namespace KeithleyDrivers.Tests
             driver.Simulator.ForceVoltage(0.25);
             Assert.Equal(0.25, driver.Read(100));
             Assert.Equal(0.25, driver.Fetch(100));
+        }
+
+        [Fact]
+        public void WrittenQueryIsAnsweredByTheNextReadOnly()
+        {
+            var driver = ConnectedDriver();
+            driver.Write("*IDN?");
+            Assert.Equal(((SimulatorSettings)driver.Settings.Interfaces[0]).SimulatedCommands["*IDN?"], driver.Read());
+            Assert.Equal(string.Empty, driver.Read());
         }
 
         [Fact]

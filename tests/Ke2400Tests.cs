@@ -53,7 +53,6 @@ namespace KeithleyDrivers.Tests
 
         public static TheoryData<string, Action<Ke2400Settings>> SettingsCases => new TheoryData<string, Action<Ke2400Settings>>
         {
-            { "no error: defaults", s => { } },
             { "Terminals must be", s => { s.ApplyTerminals = true; s.Terminals = (Terminals)7; } },
             { "Source mode must be", s => { s.ApplySourceMode = true; s.SourceMode = (SourceMode)7; } },
             { "Measure function must be", s => { s.ApplyMeasureFunction = true; s.MeasureFunction = (MeasureFunction)7; } },

@@ -198,7 +198,7 @@ namespace KeithleyDrivers.Tests
         [Theory]
         [InlineData(5e-6, false, 0, 2e-5)] // up to the next range
         [InlineData(0.1, false, 0, 0.1)] // the 100 mA range
-        [InlineData(1, false, 0, 0.1)] // past the top range
+        [InlineData(-0.01, false, 0, 0.02)] // a negative range: its magnitude
         [InlineData(0.1, true, 1e-3, 2e-3)] // auto: the amplitude's range
         [InlineData(0.1, true, -1e-3, 2e-3)] // auto: a negative amplitude's magnitude
         [InlineData(2e-9, true, -0.105, 0.1)]

@@ -38,6 +38,7 @@ namespace MCSPlatformCommon.Drivers
         private readonly ICommunicator communicator;
         private bool connected;
         private Action disconnectCallback;
+        private string outputQueue;
 
         protected InstrumentDriverBase(ICommunicator communicator)
         {
@@ -97,9 +98,7 @@ namespace MCSPlatformCommon.Drivers
         /// <summary> Sends a query; in simulation the reply comes from the simulator interface's reply table (none: empty). </summary>
         public virtual string Query(string command)
         {
-            if (!IsSimulated) return communicator.Query(command);
-            var simulator = (SimulatorSettings)Settings.Interfaces[0];
-            return simulator.SimulatedCommands != null && simulator.SimulatedCommands.TryGetValue(command, out var reply) ? reply : string.Empty;
+            return IsSimulated ? SimulatedReply(command) : communicator.Query(command);
         }
 
         public T Query<T>(string command)
@@ -109,12 +108,27 @@ namespace MCSPlatformCommon.Drivers
             return (T)Convert.ChangeType(reply, typeof(T), CultureInfo.InvariantCulture);
         }
 
+        /// <summary> Sends a command; in simulation a command that the reply table holds puts its reply in the output queue. </summary>
         public virtual void Write(string command)
         {
             if (!IsSimulated) communicator.Write(command);
+            else outputQueue = SimulatedReply(command);
         }
 
-        public virtual string Read() => IsSimulated ? string.Empty : communicator.Read();
+        /// <summary> Reads the output queue; in simulation it holds the last written query's reply once (none: empty). </summary>
+        public virtual string Read()
+        {
+            if (!IsSimulated) return communicator.Read();
+            var reply = outputQueue ?? string.Empty;
+            outputQueue = null;
+            return reply;
+        }
+
+        private string SimulatedReply(string command)
+        {
+            var simulator = (SimulatorSettings)Settings.Interfaces[0];
+            return simulator.SimulatedCommands != null && simulator.SimulatedCommands.TryGetValue(command, out var reply) ? reply : string.Empty;
+        }
 
         protected void RegisterDisconnectCallback(Action callback, int timeoutMs) => disconnectCallback = callback;
 

@@ -1,5 +1,5 @@
 // Stand-in for Prism (Prism.Core / Prism.Wpf, not served by any registry here):
-// only the members that the Keithley modules call, plus the container and region manager that the host supplies.
+// only the members that the Keithley modules call, plus the container that the host supplies.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -126,13 +126,7 @@ namespace Prism.Regions
 
     public class NavigationResult
     {
-        public NavigationResult(NavigationContext context, bool? result)
-        {
-            Context = context;
-            Result = result;
-        }
-
-        public NavigationContext Context { get; }
+        public NavigationResult(bool? result) => Result = result;
 
         public bool? Result { get; }
     }
@@ -140,32 +134,5 @@ namespace Prism.Regions
     public interface IRegionManager
     {
         void RequestNavigate(string regionName, string target, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters);
-    }
-
-    /// <summary>
-    /// Navigates to a view by its class name: the view is built by the container (its constructor takes the
-    /// view model), and its view model's OnNavigatedTo gets the parameters.
-    /// </summary>
-    public class RegionManager : IRegionManager
-    {
-        private readonly IContainerProvider container;
-
-        public RegionManager(IContainerProvider container) => this.container = container;
-
-        public void RequestNavigate(string regionName, string target, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters)
-        {
-            var context = new NavigationContext(navigationParameters);
-            var viewType = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic)
-                .SelectMany(a => a.GetExportedTypes()).FirstOrDefault(t => t.Name == target);
-            if (viewType == null)
-            {
-                navigationCallback?.Invoke(new NavigationResult(context, false));
-                return;
-            }
-            var view = container.Resolve(viewType);
-            var viewModel = view.GetType().GetProperty("DataContext")?.GetValue(view) ?? view;
-            viewModel.GetType().GetMethod("OnNavigatedTo", new[] { typeof(NavigationContext) })?.Invoke(viewModel, new object[] { context });
-            navigationCallback?.Invoke(new NavigationResult(context, true));
-        }
     }
 }

@@ -78,9 +78,9 @@ namespace PrisaDex.Models
             {
                 this.AutoRangeEnabled = false;
                 var newRange = Ke622XSettingsBase.ValidCurrentRanges.Last();
-                if (value < newRange)
+                if (Math.Abs(value) < newRange)
                 {
-                    newRange = Ke622XSettingsBase.ValidCurrentRanges.FirstOrDefault(r => r >= value);
+                    newRange = Ke622XSettingsBase.ValidCurrentRanges.FirstOrDefault(r => r >= Math.Abs(value));
                 }
 
                 this.range = newRange;
