@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using MCSPlatformCommon.Communicators;
 using MCSPlatformCommon.DataFeed;
 using MCSPlatformCommon.Drivers;
@@ -11,6 +12,9 @@ using Prism.Events;
 using Prism.Ioc;
 using Prism.Modularity;
 using Prism.Regions;
+
+// The modules register with the host's static services (known types, container locator): one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace KeithleyDrivers.Tests
 {
@@ -52,13 +56,24 @@ namespace KeithleyDrivers.Tests
 
         public RecordingRegionManager Regions { get; } = new RecordingRegionManager();
 
+        /// <summary> The pane of the driver last connected. </summary>
+        public MonitorPaneTemplate Pane { get; private set; }
+
         public T Resolve<T>() => Container.Resolve<T>();
 
-        /// <summary> Builds the driver through its module's registration on settings that choose the simulator, gives it a pane and connects it. </summary>
-        public TDriver Connected<TDriver>(string driverName, DeviceSettings settings) where TDriver : InstrumentDriverBase
+        /// <summary>
+        /// Builds the driver through its module's registration on settings that choose the simulator (or, given an
+        /// instrument, the GPIB interface wired to it), gives it a pane and connects it.
+        /// </summary>
+        public TDriver Connected<TDriver>(string driverName, DeviceSettings settings, Instrument instrument = null) where TDriver : InstrumentDriverBase
         {
-            var driver = (TDriver)Drivers.Create(driverName, settings.Simulated());
-            MonitorPane.Attach(driver);
+            if (instrument != null)
+            {
+                Register<ICommunicator>(instrument);
+                settings.CurrentInterface = settings.Interfaces.First(i => i.Name.StartsWith("GPIB")).Name;
+            }
+            var driver = (TDriver)Drivers.Create(driverName, instrument == null ? settings.Simulated() : settings);
+            Pane = MonitorPane.Attach(driver);
             driver.Connected = true;
             return driver;
         }
