@@ -22,8 +22,8 @@ namespace KeithleyDrivers.Tests
     {
         private readonly Host host = new Host(new Ke2400Module());
 
-        private Ke2400Driver ConnectedDriver(Ke2400Settings settings = null) =>
-            host.Connected<Ke2400Driver>("KI2400", settings ?? new Ke2400Settings());
+        private Ke2400Driver ConnectedDriver(Ke2400Settings settings = null, Instrument instrument = null) =>
+            host.Connected<Ke2400Driver>("KI2400", settings ?? new Ke2400Settings(), instrument);
 
         // ---- 1. Module start
 
@@ -206,6 +206,21 @@ namespace KeithleyDrivers.Tests
             driver.OutputEnabled = true;
             Assert.Equal((5.0, Terminals.Front, true), (driver.ComplianceVoltage, driver.Terminals, driver.OutputEnabled));
             Assert.NotEqual(0, driver.Read(0));
+            Assert.Equal(default(ScpiUtilities.StatusRegister), driver.Status);
+        }
+
+        [Fact]
+        public void OnAnInstrumentNumbersAreWrittenWithADecimalPointInAnyCulture()
+        {
+            var instrument = new Instrument { Replies = { [":SENSe:FUNCtion?"] = "\"CURR:DC\"" } };
+            var driver = ConnectedDriver(instrument: instrument);
+            Instrument.WithCommaDecimals(() =>
+            {
+                driver.VoltageAmplitude = 0.5;
+                driver.ComplianceCurrent = 0.0105;
+            });
+            Assert.Contains(":SOURce:VOLTage 0.5", instrument.Sent);
+            Assert.Contains(":SENSe:CURRent:PROTection 0.0105", instrument.Sent);
         }
 
         [Theory]

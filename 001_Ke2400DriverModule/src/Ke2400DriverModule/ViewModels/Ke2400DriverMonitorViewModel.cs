@@ -276,6 +276,7 @@ namespace PrisaDex.ViewModels
                             MonitorPaneTemplate.Status = "Off";
                             MonitorPaneTemplate.Value = "--";
                         }
+                        RaisePropertyChanged("InCompliance");
                         break;
 
                     case "MeasureAutoRangeEnabled":

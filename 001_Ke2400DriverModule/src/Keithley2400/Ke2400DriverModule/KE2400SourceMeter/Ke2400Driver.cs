@@ -224,6 +224,11 @@ namespace PrisaDex
             {
                 ThrowIfNotConnected();
 
+                if (IsSimulated)
+                {
+                    return default(StatusRegister);
+                }
+
                 return (StatusRegister)Query<int>("*STB?");
             }
         }
@@ -761,7 +766,10 @@ namespace PrisaDex
                 {
                     Simulator.VoltageAmplitude = value;
                 }
-                Write($":SOURce:VOLTage {value}");
+                else
+                {
+                    Write(FormattableString.Invariant($":SOURce:VOLTage {value}"));
+                }
             }
         }
 
@@ -795,7 +803,10 @@ namespace PrisaDex
                 {
                     Simulator.CurrentAmplitude = value;
                 }
-                Write($":SOURce:CURRent {value}");
+                else
+                {
+                    Write(FormattableString.Invariant($":SOURce:CURRent {value}"));
+                }
             }
         }
 
@@ -975,7 +986,7 @@ namespace PrisaDex
                 }
                 else
                 {
-                    Write($":SENSe:CURRent:RANGe {value}");
+                    Write(FormattableString.Invariant($":SENSe:CURRent:RANGe {value}"));
                 }
 
                 RaisePropertyChanged(nameof(MeasureCurrentRange));
@@ -1059,7 +1070,7 @@ namespace PrisaDex
                 }
                 else
                 {
-                    Write($":SENSe:VOLTage:RANGe {value}");
+                    Write(FormattableString.Invariant($":SENSe:VOLTage:RANGe {value}"));
                 }
 
                 RaisePropertyChanged(nameof(MeasureVoltageRange));
@@ -1223,7 +1234,7 @@ namespace PrisaDex
                 }
                 else
                 {
-                    Write($":SOURce:CURRent:RANGe {value}");
+                    Write(FormattableString.Invariant($":SOURce:CURRent:RANGe {value}"));
                 }
 
                 RaisePropertyChanged(nameof(SourceCurrentRange));
@@ -1307,7 +1318,7 @@ namespace PrisaDex
                 }
                 else
                 {
-                    Write($":SOURce:VOLTage:RANGe {value}");
+                    Write(FormattableString.Invariant($":SOURce:VOLTage:RANGe {value}"));
                 }
 
                 RaisePropertyChanged(nameof(SourceVoltageRange));
@@ -1344,8 +1355,10 @@ namespace PrisaDex
                 {
                     Simulator.ComplianceCurrent = value;
                 }
-
-                Write($":SENSe:CURRent:PROTection {value}");
+                else
+                {
+                    Write(FormattableString.Invariant($":SENSe:CURRent:PROTection {value}"));
+                }
             }
         }
 
@@ -1378,8 +1391,10 @@ namespace PrisaDex
                 {
                     Simulator.ComplianceVoltage = value;
                 }
-
-                Write($":SENSe:VOLTage:PROTection {value}");
+                else
+                {
+                    Write(FormattableString.Invariant($":SENSe:VOLTage:PROTection {value}"));
+                }
             }
         }
 
@@ -1412,8 +1427,10 @@ namespace PrisaDex
                 {
                     Simulator.VoltageProtectionLimit = value;
                 }
-
-                Write($":SOURce:VOLTage:PROTection {value}");
+                else
+                {
+                    Write(FormattableString.Invariant($":SOURce:VOLTage:PROTection {value}"));
+                }
             }
         }
 
