@@ -21,8 +21,8 @@ namespace KeithleyDrivers.Tests
     {
         private readonly Host host = new Host(new Ke2182Module());
 
-        private Ke2182Driver ConnectedDriver(Ke2182Settings settings = null) =>
-            host.Connected<Ke2182Driver>("KI2182", settings ?? new Ke2182Settings());
+        private Ke2182Driver ConnectedDriver(Ke2182Settings settings = null, Instrument instrument = null) =>
+            host.Connected<Ke2182Driver>("KI2182", settings ?? new Ke2182Settings(), instrument);
 
         private Ke2182SettingsViewModel EditorOf(Ke2182Settings settings)
         {
@@ -241,6 +241,24 @@ namespace KeithleyDrivers.Tests
             Assert.False(driver.Overload);
             Assert.Contains(driver.MeasurementDataChannel, host.DataFeed.Channels);
             Assert.Contains(driver.MeasurementRangeDataChannel, host.DataFeed.Channels);
+        }
+
+        [Fact]
+        public void OnAnInstrumentNumbersAreWrittenAndReadWithADecimalPointInAnyCulture()
+        {
+            var instrument = new Instrument();
+            instrument.Replies[$":{Ke2182Driver.RangeScpi}?;:{Ke2182Driver.AutoRangeScpi}?;:SENSe1:DATA:LATest?;:{Ke2182Driver.MeasurementStatusQuery}"] =
+                "+1.000000E-01;0;+5.000000E-02;0";
+            var driver = ConnectedDriver(instrument: instrument);
+            Instrument.WithCommaDecimals(() =>
+            {
+                driver.Range = 0.1;
+                driver.IntegrationNplc = 0.5;
+                host.Pane.RefreshTimer.RaiseTick();
+            });
+            Assert.Contains("SENSe1:VOLTage:RANGe 0.1", instrument.Sent);
+            Assert.Contains("SENSe1:VOLTage:NPLCycles 0.5;*OPC?", instrument.Sent);
+            Assert.Equal(new object[] { 0.1, 0.05 }, new[] { driver.MeasurementRangeDataChannel.Value, driver.MeasurementDataChannel.Value });
         }
 
         [Theory]

@@ -212,7 +212,7 @@ namespace PrisaDex
                 }
                 else
                 {
-                    Write($"{RangeScpi} {value}");
+                    Write(FormattableString.Invariant($"{RangeScpi} {value}"));
                 }
                 RaisePropertyChanged(nameof(Range));
             }
@@ -296,9 +296,9 @@ namespace PrisaDex
             get => MeasureFunction.Voltage;
             set
             {
-                if (value == MeasureFunction.Current)
+                if (value == MeasureFunction.Current || value == MeasureFunction.Resistance)
                 {
-                    throw new NotSupportedException("The Keithley 2182 cannot measure current.");
+                    throw new NotSupportedException($"The Keithley 2182 cannot measure {value.ToString().ToLowerInvariant()}.");
                 }
             }
         }
@@ -326,7 +326,7 @@ namespace PrisaDex
                 ThrowIfNotConnected();
                 if (value < 0.1 || value > 60)
                 {
-                    throw new ArgumentOutOfRangeException($"The Nplc must be between {0.1} and {60} power line cycles");
+                    throw new ArgumentOutOfRangeException(nameof(value), $"The Nplc must be between {0.1} and {60} power line cycles");
                 }
                 if (IsSimulated)
                 {
@@ -336,7 +336,7 @@ namespace PrisaDex
                     }
                     return;
                 }
-                string command = $"{NplcScpi} {value};*OPC?";
+                string command = FormattableString.Invariant($"{NplcScpi} {value};*OPC?");
                 Query(command);
             }
         }
@@ -355,7 +355,7 @@ namespace PrisaDex
                 ThrowIfNotConnected();
                 if ((value < 4) || (value > 8))
                 {
-                    throw new ArgumentOutOfRangeException($"The number of display digits must be between {4} and {8} digits.");
+                    throw new ArgumentOutOfRangeException(nameof(value), $"The number of display digits must be between {4} and {8} digits.");
                 }
                 if (IsSimulated)
                 {
@@ -559,9 +559,9 @@ namespace PrisaDex
                 voltage = double.NaN;
                 return false;
             }
-            range = double.Parse(resultElements[0]);
+            range = double.Parse(resultElements[0], CultureInfo.InvariantCulture);
             LastMeasureAutoRangeEnabled = FromScpi(resultElements[1]);
-            voltage = double.Parse(resultElements[2]);
+            voltage = double.Parse(resultElements[2], CultureInfo.InvariantCulture);
             LastMeasurementEventRegister = (MeasurementStatusRegisterFlags)int.Parse(resultElements[3]);
             return true;
         }

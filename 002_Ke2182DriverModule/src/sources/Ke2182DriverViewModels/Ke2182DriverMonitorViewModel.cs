@@ -177,6 +177,7 @@ namespace PrisaDex.ViewModels
 		{
 			MonitorPaneTemplate.TemplateClosing -= MonitorPaneTemplate_OnTemplateClosing;
 			WeakEventManager<Ke2182Driver, EventArgs>.RemoveHandler(model, nameof(model.ConnectionComplete), Model_ConnectionComplete);
+			WeakEventManager<Ke2182Driver, EventArgs>.RemoveHandler(model, nameof(model.DisconnectionComplete), Model_DisconnectionComplete);
 		}
 
 		/// <summary>
@@ -231,7 +232,7 @@ namespace PrisaDex.ViewModels
 				}
 
 				MeasurementRange = this.FormatValue(range, units: "V", significantDigits: 2);
-				MonitorPaneTemplate.Status = "OK";
+				UpdateStatus();
 
 				this.RaisePropertyChanged(nameof(MeasurementRange));
 			}
