@@ -193,6 +193,28 @@ namespace KeithleyDrivers.Tests
             Assert.True(driver.OutputEnabled);
             driver.OutputEnabled = false;
             Assert.False(driver.OutputEnabled);
+            Assert.Equal(default(ScpiUtilities.StatusRegister), driver.Status);
+        }
+
+        [Fact]
+        public void OnAnInstrumentNumbersAreWrittenWithADecimalPointInAnyCulture()
+        {
+            var instrument = new Instrument();
+            var ke6220 = host.Connected<Ke6220Driver>("KI6220", new Ke6220Settings(), instrument);
+            var ke6221 = host.Connected<Ke6221Driver>("KI6221", new Ke6221Settings(), instrument);
+            Instrument.WithCommaDecimals(() =>
+            {
+                ke6220.CurrentAmplitude = 1.5e-3;
+                ke6220.Range = 2e-3;
+                ke6220.VoltageCompliance = 1.5;
+                ke6221.CurrentAmplitude = 2.5e-3;
+                ke6221.Frequency = 2.5;
+            });
+            Assert.Contains("SOURce:CURRent 0.0015", instrument.Sent);
+            Assert.Contains("SOURce:CURRent:RANGe 0.002", instrument.Sent);
+            Assert.Contains("SOURce:CURRent:COMPliance 1.5", instrument.Sent);
+            Assert.Contains("SOURce:CURRent 0.0025", instrument.Sent);
+            Assert.Contains("SOURce:WAVE:FREQ 2.5", instrument.Sent);
         }
 
         [Theory]
@@ -231,6 +253,29 @@ namespace KeithleyDrivers.Tests
             Assert.Equal(SourceShape.Square, driver.Function);
             Assert.Equal(2e-3, driver.CurrentAmplitude);
             Assert.True(driver.OutputEnabled);
+        }
+
+        [Fact]
+        public void Ke6221OnAnInstrumentSourcesDcOnceChosenAfterAWave()
+        {
+            var instrument = new Instrument { Replies = { ["SOURce:WAVE:FUNCtion?"] = "SIN" } };
+            var driver = host.Connected<Ke6221Driver>("KI6221", new Ke6221Settings(), instrument);
+            driver.Shape = SourceShape.Sine;
+            driver.Shape = SourceShape.Dc;
+            driver.OutputEnabled = true;
+            Assert.Equal(SourceShape.Dc, driver.Shape);
+            Assert.DoesNotContain("SOURce:WAVE:INIT", instrument.Sent);
+        }
+
+        [Fact]
+        public void Ke6221ConnectOnAnInstrumentKeepsTheDcOffsetThatTheAmplitudeResets()
+        {
+            var instrument = new Instrument();
+            host.Connected<Ke6221Driver>("KI6221", new Ke6221Settings
+            {
+                ApplyCurrentDcOffset = true, CurrentDcOffset = 1e-3, ApplyCurrentAmplitude = true, CurrentAmplitude = 0.01
+            }, instrument);
+            Assert.Equal("SOURce:WAVE:OFFSet 0.001", instrument.Sent.Last(c => c.StartsWith("SOURce:WAVE:OFFSet")));
         }
 
         [Theory]

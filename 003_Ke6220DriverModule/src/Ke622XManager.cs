@@ -71,6 +71,11 @@ namespace PrisaDex.Models
             {
                 ThrowIfNotConnected();
 
+                if (IsSimulated)
+                {
+                    return default(ScpiUtilities.StatusRegister);
+                }
+
                 return (ScpiUtilities.StatusRegister)Query<int>("*STB?");
             }
         }
@@ -315,7 +320,7 @@ namespace PrisaDex.Models
                 }
                 else
                 {
-                    Write($"SOURce:CURRent:RANGe {value}");
+                    Write(FormattableString.Invariant($"SOURce:CURRent:RANGe {value}"));
                     CurrentRangeDataChannel.UpdateCurrentValue(value);
                 }
             }
@@ -414,7 +419,7 @@ namespace PrisaDex.Models
                 }
                 else
                 {
-                    Write($"SOURce:CURRent:COMPliance {value}");
+                    Write(FormattableString.Invariant($"SOURce:CURRent:COMPliance {value}"));
                 }
 
                 RaisePropertyChanged(nameof(VoltageCompliance));

@@ -47,7 +47,7 @@ namespace PrisaDex.ViewModels
             {
                 try
                 {
-                    this.model.OutputEnabled = this.outputEnabled = value;
+                    this.outputEnabled = this.model.OutputEnabled = value;
                 }
                 catch (Exception ex)
                 {
@@ -350,6 +350,8 @@ namespace PrisaDex.ViewModels
                             this.MonitorPaneTemplate.Status = "Off";
                         }
 
+                        this.RaisePropertyChanged(nameof(this.InCompliance));
+
                         break;
 
                     case nameof(this.model.AutoRangeEnabled):
@@ -369,7 +371,8 @@ namespace PrisaDex.ViewModels
         private void MonitorPaneTemplate_OnTemplateClosing(object sender, EventArgs e)
         {
             this.MonitorPaneTemplate.TemplateClosing -= this.MonitorPaneTemplate_OnTemplateClosing;
-            this.model.ConnectionComplete -= this.Model_ConnectionComplete;
+            WeakEventManager<Ke6221Driver, EventArgs>.RemoveHandler(this.model, "ConnectionComplete", this.Model_ConnectionComplete);
+            WeakEventManager<Ke6221Driver, EventArgs>.RemoveHandler(this.model, "DisconnectionComplete", this.Model_DisconnectionComplete);
         }
 
         private string FormatValue(double value, int significantDigits, string units) =>

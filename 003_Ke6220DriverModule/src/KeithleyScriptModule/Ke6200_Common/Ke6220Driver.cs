@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading;
 using System.Collections.Generic;
 using PrisaDex.Models;
@@ -54,7 +55,7 @@ namespace PrisaDex
 								}
 								else
 								{
-										Write(string.Format("SOURce:CURRent {0}", value));
+										Write(string.Format(CultureInfo.InvariantCulture, "SOURce:CURRent {0}", value));
 								}
 						}
 				}

@@ -6,6 +6,7 @@ using MCSPlatformCommon.DataFeed;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Communicators;
 using System;
+using System.Globalization;
 using System.Threading;
 using FluentValidation;
 using FluentValidation.Results;
@@ -60,7 +61,7 @@ namespace PrisaDex
 								}
 								else
 								{
-										Write(string.Format("SOURce:CURRent {0}", value));
+										Write(string.Format(CultureInfo.InvariantCulture, "SOURce:CURRent {0}", value));
 
 										// Keithley behavior is that the DC offset gets reset when amplitude is set directly
 										CurrentDcOffset = 0;
@@ -91,7 +92,7 @@ namespace PrisaDex
 								}
 								else
 								{
-										Write(string.Format("SOURce:WAVE:OFFSet {0}", value));
+										Write(string.Format(CultureInfo.InvariantCulture, "SOURce:WAVE:OFFSet {0}", value));
 								}
 						}
 				}
@@ -129,7 +130,7 @@ namespace PrisaDex
 								}
 								else
 								{
-										Write(string.Format("SOURce:WAVE:FREQ {0}", value));
+										Write(string.Format(CultureInfo.InvariantCulture, "SOURce:WAVE:FREQ {0}", value));
 								}
 						}
 				}
@@ -215,7 +216,7 @@ namespace PrisaDex
 								}
 								else
 								{
-										Write(string.Format("SOURce:WAVE:PMARk {0}", value));
+										Write(string.Format(CultureInfo.InvariantCulture, "SOURce:WAVE:PMARk {0}", value));
 								}
 						}
 				}
@@ -229,7 +230,7 @@ namespace PrisaDex
 						{
 								ThrowIfNotConnected();
 
-								return IsSimulated ? Simulator.Shape : this.Function;
+								return IsSimulated ? Simulator.Shape : shape == SourceShape.Dc ? shape : this.Function;
 						}
 						set
 						{
@@ -239,6 +240,8 @@ namespace PrisaDex
 								{
 										Simulator.Shape = value;
 								}
+
+								shape = value;
 
 								ShapeDataChannel.UpdateCurrentValue(value.ToString());
 
@@ -291,6 +294,8 @@ namespace PrisaDex
 
 				private AcValueMode acValueMode;
 
+				private SourceShape shape;
+
 				#endregion
 
 				public Ke6221Simulator Simulator => (Ke6221Simulator)SimulatorBase;
@@ -316,7 +321,7 @@ namespace PrisaDex
 								}
 								else
 								{
-										Write(string.Format("SOURce:WAVE:AMPLitude {0}", value));
+										Write(string.Format(CultureInfo.InvariantCulture, "SOURce:WAVE:AMPLitude {0}", value));
 								}
 						}
 				}
@@ -414,11 +419,6 @@ namespace PrisaDex
 								Frequency = Ke6221Settings.Frequency;
 						}
 
-						if (Ke6221Settings.ApplyCurrentDcOffset)
-						{
-								CurrentDcOffset = Ke6221Settings.CurrentDcOffset;
-						}
-
 						if (Ke6221Settings.ApplyPhase)
 						{
 								Phase = Ke6221Settings.Phase;
@@ -437,6 +437,11 @@ namespace PrisaDex
 						if (Ke6221Settings.ApplyCurrentAmplitude)
 						{
 								CurrentAmplitude = Ke6221Settings.CurrentAmplitude;
+						}
+
+						if (Ke6221Settings.ApplyCurrentDcOffset)
+						{
+								CurrentDcOffset = Ke6221Settings.CurrentDcOffset;
 						}
 
 						if (Ke6221Settings.ApplyOutputEnabled)

@@ -49,7 +49,7 @@ namespace PrisaDex.ViewModels
             {
                 try
                 {
-                    model.OutputEnabled = outputEnabled = value;
+                    outputEnabled = model.OutputEnabled = value;
                 }
                 catch (Exception e)
                 {
@@ -174,7 +174,8 @@ namespace PrisaDex.ViewModels
         private void MonitorPaneTemplate_OnTemplateClosing(object sender, EventArgs e)
         {
             MonitorPaneTemplate.TemplateClosing -= MonitorPaneTemplate_OnTemplateClosing;
-            model.ConnectionComplete -= Model_ConnectionComplete;
+            WeakEventManager<Ke6220Driver, EventArgs>.RemoveHandler(model, nameof(model.ConnectionComplete), Model_ConnectionComplete);
+            WeakEventManager<Ke6220Driver, EventArgs>.RemoveHandler(model, nameof(model.DisconnectionComplete), Model_DisconnectionComplete);
         }
         private void SetNotConnectedValues()
         {

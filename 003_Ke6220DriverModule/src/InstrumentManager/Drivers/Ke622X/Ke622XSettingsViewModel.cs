@@ -520,6 +520,12 @@ namespace PrisaDex.ViewModels
                 RaisePropertyChanged(nameof(CurrentDcOffset));
                 RaisePropertyChanged(nameof(CurrentAmplitudeAtFinish));
             }
+
+            if (e.PropertyName.Equals(nameof(userPreferences.PreferredVoltageDigits)))
+            {
+                RaisePropertyChanged(nameof(PreferredVoltageDigits));
+                RaisePropertyChanged(nameof(VoltageCompliance));
+            }
         }
     }
 }
