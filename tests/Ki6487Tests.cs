@@ -24,8 +24,8 @@ namespace KeithleyDrivers.Tests
     {
         private readonly Host host = new Host(new Ki6487Module());
 
-        private Ki6487Driver ConnectedDriver(Ki6487Settings settings = null) =>
-            host.Connected<Ki6487Driver>("KI6487", settings ?? new Ki6487Settings());
+        private Ki6487Driver ConnectedDriver(Ki6487Settings settings = null, Instrument instrument = null) =>
+            host.Connected<Ki6487Driver>("KI6487", settings ?? new Ki6487Settings(), instrument);
 
         [Fact]
         public void ModuleStartRegistersTheDriverAndTheNodeTypes()
@@ -143,6 +143,7 @@ namespace KeithleyDrivers.Tests
             Assert.Equal(new[] { 5, 3 }, new[] { driver.DigitalFilterCount, driver.MedianFilterRank });
             Assert.Equal(new[] { 50, 2e-3, 5 }, new[] { driver.VoltageSourceRangeInVolts, driver.VoltageSourceCurrentLimit, driver.VoltageAmplitude });
             Assert.True(driver.InterlockEnabled && driver.OutputEnabled);
+            Assert.Equal(default(ScpiUtilities.StatusRegister), driver.Status);
         }
 
         [Fact]
@@ -181,6 +182,24 @@ namespace KeithleyDrivers.Tests
             Assert.Equal(0, driver.Fetch(0)); // output off
             driver.Voltage(5);
             Assert.InRange(Math.Abs(driver.Read(0)), 5 / (range * 1.001), double.MaxValue);
+        }
+
+        [Fact]
+        public void OnAnInstrumentReadingsLoseOnlyTheirUnitAndNumbersKeepTheirDecimalPointInAnyCulture()
+        {
+            var instrument = new Instrument { Replies = { [":READ?"] = "+1.250000E+05OHM,+1.000000E+00,+0.000000E+00" } };
+            var driver = ConnectedDriver(instrument: instrument);
+            Assert.Equal(1.25e5, driver.Read(0));
+
+            var current = 0.0;
+            Instrument.WithCommaDecimals(() =>
+            {
+                instrument.Replies[":READ?"] = "-1.500000E-09A,+1.000000E+00,+0.000000E+00";
+                current = driver.Read(0);
+                driver.VoltageAmplitude = 2.5;
+            });
+            Assert.Equal(-1.5e-9, current);
+            Assert.Contains(":SOURce:VOLTage:AMPLitude 2.5", instrument.Sent);
         }
 
         [Theory]

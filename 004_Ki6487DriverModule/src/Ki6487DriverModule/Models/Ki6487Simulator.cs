@@ -106,7 +106,7 @@ namespace PrisaDex.Models
 
 		private double GetNewMeasuredAmplitude()
 		{
-			return this.GetRandomDouble(0.0, this.CurrentMeasurementRange);
+			return this.GetRandomDouble(0.0, this.CurrentMeasurementAutoRangeEnabled ? Ki6487Settings.CurrentMeasurementRanges.First() : this.CurrentMeasurementRange);
 		}
 
 		private double GetNoise(double maxValue = 0.005)

@@ -49,7 +49,7 @@ namespace PrisaDex.ViewModels
             {
                 try
                 {
-                    model.OutputEnabled = outputEnabled = value;
+                    outputEnabled = model.OutputEnabled = value;
                 }
                 catch (Exception e)
                 {
@@ -304,7 +304,8 @@ namespace PrisaDex.ViewModels
         private void MonitorPaneTemplate_OnTemplateClosing(object sender, EventArgs e)
         {
             MonitorPaneTemplate.TemplateClosing -= MonitorPaneTemplate_OnTemplateClosing;
-            model.ConnectionComplete -= Model_ConnectionComplete;
+            WeakEventManager<Ki6487Driver, EventArgs>.RemoveHandler(model, nameof(Ki6487Driver.ConnectionComplete), Model_ConnectionComplete);
+            WeakEventManager<Ki6487Driver, EventArgs>.RemoveHandler(model, nameof(Ki6487Driver.DisconnectionComplete), Model_DisconnectionComplete);
         }
 
         private void SetNotConnectedValues()

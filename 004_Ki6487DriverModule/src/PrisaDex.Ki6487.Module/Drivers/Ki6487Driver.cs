@@ -370,7 +370,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($":SENSe:CURRent:RANGe:LLIMit {value}");
+                Write(FormattableString.Invariant($":SENSe:CURRent:RANGe:LLIMit {value}"));
             }
         }
 
@@ -399,7 +399,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($":SENSe:CURRent:RANGe:ULIMit {value}");
+                Write(FormattableString.Invariant($":SENSe:CURRent:RANGe:ULIMit {value}"));
             }
         }
 
@@ -428,7 +428,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($":SENSe:CURRent:RANGe {value}");
+                Write(FormattableString.Invariant($":SENSe:CURRent:RANGe {value}"));
             }
         }
 
@@ -984,6 +984,11 @@ namespace PrisaDex
             {
                 ThrowIfNotConnected();
 
+                if (IsSimulated)
+                {
+                    return default(ScpiUtilities.StatusRegister);
+                }
+
                 var status = Query<int>("*STB?");
                 return (ScpiUtilities.StatusRegister)status;
             }
@@ -1032,7 +1037,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($":SOURce:VOLTage:AMPLitude {value}");
+                Write(FormattableString.Invariant($":SOURce:VOLTage:AMPLitude {value}"));
             }
         }
 
@@ -1069,7 +1074,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($":SOURce:VOLTage:ILIMit {value}");
+                Write(FormattableString.Invariant($":SOURce:VOLTage:ILIMit {value}"));
             }
         }
 
@@ -1098,7 +1103,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($":SOURce:VOLTage:RANGe {value}");
+                Write(FormattableString.Invariant($":SOURce:VOLTage:RANGe {value}"));
             }
         }
 
@@ -1554,10 +1559,10 @@ namespace PrisaDex
                     }
                     else
                     {
-                        text = text.Remove(text.Length - 4); // remove the trailing V or Ohm
+                        text = text.TrimEnd('V', 'O', 'H', 'M'); // remove the trailing V or Ohm
                     }
 
-                    returnValue = double.Parse(text, System.Globalization.NumberStyles.Any);
+                    returnValue = double.Parse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture);
 
                     const double approximateLowerLimit = 9.9e36;
 
