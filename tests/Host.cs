@@ -67,12 +67,16 @@ namespace KeithleyDrivers.Tests
         /// </summary>
         public TDriver Connected<TDriver>(string driverName, DeviceSettings settings, Instrument instrument = null) where TDriver : InstrumentDriverBase
         {
-            if (instrument != null)
+            if (instrument == null)
+            {
+                settings.Simulated();
+            }
+            else
             {
                 Register<ICommunicator>(instrument);
                 settings.CurrentInterface = settings.Interfaces.First(i => i.Name.StartsWith("GPIB")).Name;
             }
-            var driver = (TDriver)Drivers.Create(driverName, instrument == null ? settings.Simulated() : settings);
+            var driver = (TDriver)Drivers.Create(driverName, settings);
             Pane = MonitorPane.Attach(driver);
             driver.Connected = true;
             return driver;
