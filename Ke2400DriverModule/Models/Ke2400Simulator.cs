@@ -29,17 +29,17 @@ namespace PrisaDex.Models
             VoltageAmplitude = 0;
             CurrentAmplitude = 0;
             MeasureFunction = MeasureFunction.Current;
-            MeasureVoltageRange = 21;
-            MeasureCurrentRange = 0.000105;
+            MeasureVoltageRange = Ke2400Settings.DefaultMeasureVoltageRange;
+            MeasureCurrentRange = Ke2400Settings.DefaultMeasureCurrentRange;
             MeasureCurrentAutoRangeEnabled = true;
             MeasureVoltageAutoRangeEnabled = true;
-            SourceVoltageRange = 21;
-            SourceCurrentRange = 0.000105;
+            SourceVoltageRange = Ke2400Settings.DefaultSourceVoltageRange;
+            SourceCurrentRange = Ke2400Settings.DefaultSourceCurrentRange;
             SourceCurrentAutoRangeEnabled = true;
             SourceVoltageAutoRangeEnabled = true;
-            ComplianceVoltage = 21;
-            ComplianceCurrent = 0.000105;
-            VoltageProtectionLimit = 210;
+            ComplianceVoltage = Ke2400Settings.DefaultComplianceVoltage;
+            ComplianceCurrent = Ke2400Settings.DefaultComplianceCurrent;
+            VoltageProtectionLimit = Ke2400Settings.DefaultVoltageProtectionLimit;
             measuredVoltage = GetRandomDouble(5, 20);
             measuredCurrent = GetRandomDouble(0.000001, 1);
         }
