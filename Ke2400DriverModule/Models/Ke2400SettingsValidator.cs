@@ -34,14 +34,14 @@ namespace PrisaDex.Models
                 .WithMessage("Source mode must be Voltage or Current");
 
             RuleFor(s => s.CurrentAmplitude)
-                .InclusiveBetween(-1.05, 1.05)
+                .InclusiveBetween(-Ke2400Settings.MaxCurrentAmplitudeMagnitude, Ke2400Settings.MaxCurrentAmplitudeMagnitude)
                     .When(s => s.SourceMode == SourceMode.Current && s.ApplyCurrentAmplitude)
-                .WithMessage($"Source current must be between {-1.05} A and {1.05} A.");
+                .WithMessage($"Source current must be between {-Ke2400Settings.MaxCurrentAmplitudeMagnitude} A and {Ke2400Settings.MaxCurrentAmplitudeMagnitude} A.");
 
             RuleFor(s => s.VoltageAmplitude)
-                .InclusiveBetween(-210d, 210d)
+                .InclusiveBetween(-Ke2400Settings.MaxVoltageAmplitudeMagnitude, Ke2400Settings.MaxVoltageAmplitudeMagnitude)
                     .When(s => s.SourceMode == SourceMode.Voltage && s.ApplyVoltageAmplitude)
-                .WithMessage($"Source voltage must be between {-210d} V and {210d} V.");
+                .WithMessage($"Source voltage must be between {-Ke2400Settings.MaxVoltageAmplitudeMagnitude} V and {Ke2400Settings.MaxVoltageAmplitudeMagnitude} V.");
         }
 
         private void BuildMeasureRules()
@@ -132,21 +132,21 @@ namespace PrisaDex.Models
         private void BuildLimitRules()
         {
             RuleFor(s => s.ComplianceCurrent)
-                .Must(s => System.Math.Abs(s) >= 1e-09 && System.Math.Abs(s) <= 1.05)
+                .Must(s => System.Math.Abs(s) >= Ke2400Settings.MinCurrentComplianceMagnitude && System.Math.Abs(s) <= Ke2400Settings.MaxCurrentComplianceMagnitude)
                     .When(s => s.SourceMode == SourceMode.Voltage)
                     .When(s => s.ApplyComplianceCurrent)
-                .WithMessage($"Current compliance magnitude must be between {1e-09} A and {1.05} A.");
+                .WithMessage($"Current compliance magnitude must be between {Ke2400Settings.MinCurrentComplianceMagnitude} A and {Ke2400Settings.MaxCurrentComplianceMagnitude} A.");
 
             RuleFor(s => s.ComplianceVoltage)
-                .Must(s => System.Math.Abs(s) >= 0.0002 && System.Math.Abs(s) <= 210d)
+                .Must(s => System.Math.Abs(s) >= Ke2400Settings.MinVoltageComplianceMagnitude && System.Math.Abs(s) <= Ke2400Settings.MaxVoltageComplianceMagnitude)
                     .When(s => s.SourceMode == SourceMode.Current)
                     .When(s => s.ApplyComplianceVoltage)
-                .WithMessage($"Voltage compliance magnitude must be between {0.0002} V and {210d} V.");
+                .WithMessage($"Voltage compliance magnitude must be between {Ke2400Settings.MinVoltageComplianceMagnitude} V and {Ke2400Settings.MaxVoltageComplianceMagnitude} V.");
 
             RuleFor(s => s.VoltageProtectionLimit)
-                .Must(s => System.Math.Abs(s) >= 0d && System.Math.Abs(s) <= 210d)
+                .Must(s => System.Math.Abs(s) >= 0d && System.Math.Abs(s) <= Ke2400Settings.MaxVoltageProtectionLimitMagnitude)
                     .When(s => s.ApplyVoltageProtectionLimit)
-                .WithMessage($"Voltage protection limit magnitude must be between 0.0 V and {210d} V.");
+                .WithMessage($"Voltage protection limit magnitude must be between 0.0 V and {Ke2400Settings.MaxVoltageProtectionLimitMagnitude} V.");
         }
     }
 }
