@@ -603,7 +603,7 @@ namespace PrisaDex
         /// The maximum allowed voltage in volts.
         /// </value>
         [Scriptable]
-        public double MaxVoltage => 210.0;
+        public double MaxVoltage => Ke2400Settings.MaxVoltageAmplitudeMagnitude;
 
         /// <summary>
         /// Gets the maximum allowed current.
@@ -612,7 +612,7 @@ namespace PrisaDex
         /// The maximum allowed current in amps.
         /// </value>
         [Scriptable]
-        public double MaxCurrent => 1.05;
+        public double MaxCurrent => Ke2400Settings.MaxCurrentAmplitudeMagnitude;
 
         /// <summary>
         /// Gets the minimum allowed frequency.
