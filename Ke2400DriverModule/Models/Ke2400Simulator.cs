@@ -91,9 +91,7 @@ namespace PrisaDex.Models
             set
             {
                 MeasureVoltageAutoRangeEnabled = false;
-                var range = Ke2400Settings.GetMeasureVoltageRangeValue(value);
-
-                measureVoltageRange = range;
+                measureVoltageRange = Ke2400Settings.GetMeasureVoltageRangeValue(value);
             }
         }
 
@@ -119,9 +117,7 @@ namespace PrisaDex.Models
             {
                 MeasureCurrentAutoRangeEnabled = false;
 
-                var range = Ke2400Settings.GetMeasureCurrentRangeValue(value);
-
-                measureCurrentRange = range;
+                measureCurrentRange = Ke2400Settings.GetMeasureCurrentRangeValue(value);
             }
         }
 
@@ -152,9 +148,7 @@ namespace PrisaDex.Models
             {
                 SourceVoltageAutoRangeEnabled = false;
 
-                var range = Ke2400Settings.GetSourceVoltageRangeValue(value);
-
-                sourceVoltageRange = range;
+                sourceVoltageRange = Ke2400Settings.GetSourceVoltageRangeValue(value);
             }
         }
 
@@ -181,9 +175,7 @@ namespace PrisaDex.Models
             {
                 SourceCurrentAutoRangeEnabled = false;
 
-                var range = Ke2400Settings.GetSourceCurrentRangeValue(value);
-
-                sourceCurrentRange = range;
+                sourceCurrentRange = Ke2400Settings.GetSourceCurrentRangeValue(value);
             }
         }
 
