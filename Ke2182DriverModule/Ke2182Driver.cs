@@ -45,7 +45,7 @@ namespace PrisaDex
         private readonly ManualResetEventSlim refreshResetEvent;
         private readonly Func<Ke2182Settings> settingsFactory;
         private readonly Func<Ke2182Settings, Ke2182Simulator> simulatorFactory;
-        private Ke2182Driver.MeasurementStatusRegisterFlags lastMcr;
+        private Ke2182Driver.MeasurementStatusRegisterFlags lastMeasurementEventRegister;
         private bool lastMeasureAutoRange;
         private IMonitorPaneTemplate monitorPaneTemplate;
         private IUserPreferences userPreferences;
@@ -372,8 +372,8 @@ namespace PrisaDex
 
         public Ke2182Driver.MeasurementStatusRegisterFlags LastMeasurementEventRegister
         {
-            get => lastMcr;
-            set => SetProperty(ref lastMcr, value);
+            get => lastMeasurementEventRegister;
+            set => SetProperty(ref lastMeasurementEventRegister, value);
         }
 
         public bool LastMeasureAutoRangeEnabled
