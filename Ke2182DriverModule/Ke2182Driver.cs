@@ -424,8 +424,7 @@ namespace PrisaDex
             }
             else // if it is not simulating it is an instrument.
             {
-                double result = Query<double>(":SENSe1:DATA:FRESH?");
-                return result;
+                return Query<double>(":SENSe1:DATA:FRESH?");
             }
         }
 
