@@ -324,9 +324,9 @@ namespace PrisaDex
             set
             {
                 ThrowIfNotConnected();
-                if (value < 0.1 || value > 60)
+                if (value < Ke2182Settings.MinNplc || value > Ke2182Settings.MaxNplc)
                 {
-                    throw new ArgumentOutOfRangeException(nameof(value), $"The Nplc must be between {0.1} and {60} power line cycles");
+                    throw new ArgumentOutOfRangeException(nameof(value), $"The Nplc must be between {Ke2182Settings.MinNplc} and {Ke2182Settings.MaxNplc} power line cycles");
                 }
                 if (IsSimulated)
                 {
@@ -353,9 +353,9 @@ namespace PrisaDex
             set
             {
                 ThrowIfNotConnected();
-                if ((value < 4) || (value > 8))
+                if ((value < Ke2182Settings.MinDisplayDigits) || (value > Ke2182Settings.MaxDisplayDigits))
                 {
-                    throw new ArgumentOutOfRangeException(nameof(value), $"The number of display digits must be between {4} and {8} digits.");
+                    throw new ArgumentOutOfRangeException(nameof(value), $"The number of display digits must be between {Ke2182Settings.MinDisplayDigits} and {Ke2182Settings.MaxDisplayDigits} digits.");
                 }
                 if (IsSimulated)
                 {
