@@ -39,8 +39,8 @@ namespace PrisaDex
             SerializerKnownTypes.RegisterType(typeof(ProfileSequence), typeof(Ke2182ConfigurationNode));
             SerializerKnownTypes.RegisterType(typeof(NodeList), typeof(Ke2182ConfigurationNode));
 
-            IDriverRegistry factory = containerProvider.Resolve<IDriverRegistry>();
-            RegisterKe2182Driver(factory);
+            IDriverRegistry driverRegistry = containerProvider.Resolve<IDriverRegistry>();
+            RegisterKe2182Driver(driverRegistry);
 
             IGeneratedSequenceNodeRegistry nodeRegistry = containerProvider.Resolve<IGeneratedSequenceNodeRegistry>();
             RegisterNodes(nodeRegistry);
