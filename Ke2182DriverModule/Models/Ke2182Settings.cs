@@ -154,7 +154,7 @@ namespace PrisaDex.Models
 		public double MeasureVoltageRange { get; set; }
 
 		/// <summary>
-		/// Gets a value indicating whether the measurement range is enabled.
+		/// Gets a value indicating whether the measurement auto range is enabled.
 		/// </summary>
 		public bool MeasureVoltageAutoRangeEnabled => MeasureVoltageRange.IsNaN();
 
