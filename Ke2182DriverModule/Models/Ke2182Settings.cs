@@ -234,17 +234,17 @@ namespace PrisaDex.Models
 		/// <returns><see langword="true"/> if this is equal to the comparison object.</returns>
 		public override bool Equals(object other)
 		{
-			if (!(other is Ke2182Settings sets))
+			if (!(other is Ke2182Settings settings))
 			{
 				return false;
 			}
 
 			return base.Equals(other) &&
-				   MeasureVoltageRange.AreEqual(sets.MeasureVoltageRange) &&
-				   ApplyMeasureVoltageRange == sets.ApplyMeasureVoltageRange &&
-				   ApplyDisplayDigits == sets.ApplyDisplayDigits && DisplayDigits == sets.DisplayDigits &&
-				   ApplyNplCycles == sets.ApplyNplCycles &&
-				   NplCycles.AreEqual(sets.NplCycles);
+				   MeasureVoltageRange.AreEqual(settings.MeasureVoltageRange) &&
+				   ApplyMeasureVoltageRange == settings.ApplyMeasureVoltageRange &&
+				   ApplyDisplayDigits == settings.ApplyDisplayDigits && DisplayDigits == settings.DisplayDigits &&
+				   ApplyNplCycles == settings.ApplyNplCycles &&
+				   NplCycles.AreEqual(settings.NplCycles);
 		}
 
 		/// <summary>
