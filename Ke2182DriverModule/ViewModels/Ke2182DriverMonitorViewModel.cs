@@ -81,7 +81,7 @@ namespace PrisaDex.ViewModels
 		/// <returns>The formatted value string.</returns>
 		protected string FormatValue(double value, int significantDigits, string units)
 		{
-			return (value.ToEngineeringNotationWithUnitPrefix(significantDigits, EngineeringNotationWithUnitPrefix.OptionFlags.AddPrefixSpace))?.ToString() + units;
+			return value.ToEngineeringNotationWithUnitPrefix(significantDigits, EngineeringNotationWithUnitPrefix.OptionFlags.AddPrefixSpace) + units;
 		}
 
 		/// <summary>
