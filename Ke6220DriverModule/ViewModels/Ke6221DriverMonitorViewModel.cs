@@ -242,13 +242,13 @@ namespace PrisaDex.ViewModels
 
             try
             {
-                if (!(this.model.CurrentDcOffsetDataChannel.Value is double voltage))
+                if (!(this.model.CurrentDcOffsetDataChannel.Value is double currentDcOffset))
                 {
                     return;
                 }
 
                 this.DcOffset = this.FormatValue(
-                    voltage,
+                    currentDcOffset,
                     this.userPreferences.PreferredCurrentDigits,
                     CurrentUnits);
                 this.RaisePropertyChanged(nameof(this.DcOffset));
@@ -270,13 +270,13 @@ namespace PrisaDex.ViewModels
 
             try
             {
-                if (!(this.model.CurrentRangeDataChannel.Value is double voltage))
+                if (!(this.model.CurrentRangeDataChannel.Value is double currentRange))
                 {
                     return;
                 }
 
                 this.Range = this.FormatValue(
-                    voltage,
+                    currentRange,
                     this.userPreferences.PreferredCurrentDigits,
                     CurrentUnits);
                 this.RaisePropertyChanged(nameof(this.Range));
