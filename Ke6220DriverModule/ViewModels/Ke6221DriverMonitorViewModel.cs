@@ -117,10 +117,10 @@ namespace PrisaDex.ViewModels
                 this.RaisePropertyChanged(nameof(this.AcShape));
                 this.RaisePropertyChanged(nameof(this.IsSine));
             }
-            catch (Exception ioe)
+            catch (Exception ex)
             {
                 this.MonitorPaneTemplate.ReportMonitorPaneOperationException(
-                    ioe,
+                    ex,
                     "KI6221 monitor pane error updating shape data channel");
             }
         }
@@ -142,10 +142,10 @@ namespace PrisaDex.ViewModels
                 this.AcValueMode = acValueMode.GetDescription();
                 this.RaisePropertyChanged(nameof(this.AcValueMode));
             }
-            catch (Exception ioe)
+            catch (Exception ex)
             {
                 this.MonitorPaneTemplate.ReportMonitorPaneOperationException(
-                    ioe,
+                    ex,
                     "KI6221 monitor pane error updating AC value data channel");
             }
         }
@@ -167,10 +167,10 @@ namespace PrisaDex.ViewModels
                 this.Phase = phase + "°";
                 this.RaisePropertyChanged(nameof(this.Phase));
             }
-            catch (Exception ioe)
+            catch (Exception ex)
             {
                 this.MonitorPaneTemplate.ReportMonitorPaneOperationException(
-                    ioe,
+                    ex,
                     "KI6221 monitor pane error updating phase data channel");
             }
         }
@@ -197,10 +197,10 @@ namespace PrisaDex.ViewModels
                   + "Hz";
                 this.RaisePropertyChanged(nameof(this.Frequency));
             }
-            catch (Exception ioe)
+            catch (Exception ex)
             {
                 this.MonitorPaneTemplate.ReportMonitorPaneOperationException(
-                    ioe,
+                    ex,
                     "KI6221 monitor pane error updating frequency data channel");
             }
         }
@@ -225,10 +225,10 @@ namespace PrisaDex.ViewModels
                         this.userPreferences.PreferredCurrentDigits,
                         CurrentUnits);
             }
-            catch (Exception ioe)
+            catch (Exception ex)
             {
                 this.MonitorPaneTemplate.ReportMonitorPaneOperationException(
-                    ioe,
+                    ex,
                     "KI6221 monitor pane error updating current amplitude data channel");
             }
         }
@@ -253,10 +253,10 @@ namespace PrisaDex.ViewModels
                     CurrentUnits);
                 this.RaisePropertyChanged(nameof(this.DcOffset));
             }
-            catch (Exception ioe)
+            catch (Exception ex)
             {
                 this.MonitorPaneTemplate.ReportMonitorPaneOperationException(
-                    ioe,
+                    ex,
                     "KI6221 monitor pane error updating current DC offset data channel");
             }
         }
@@ -281,10 +281,10 @@ namespace PrisaDex.ViewModels
                     CurrentUnits);
                 this.RaisePropertyChanged(nameof(this.Range));
             }
-            catch (Exception ioe)
+            catch (Exception ex)
             {
                 this.MonitorPaneTemplate.ReportMonitorPaneOperationException(
-                    ioe,
+                    ex,
                     "KI6221 monitor pane error updating current range data channel");
             }
         }
@@ -360,10 +360,10 @@ namespace PrisaDex.ViewModels
                         break;
                 }
             }
-            catch (Exception ioe)
+            catch (Exception ex)
             {
                 this.MonitorPaneTemplate.ReportMonitorPaneOperationException(
-                    ioe,
+                    ex,
                     "KI6221 monitor pane error processing model property changed");
             }
         }
