@@ -245,7 +245,7 @@ namespace PrisaDex
 				protected override void InstantiateDataChannels()
 				{
 						CurrentAmplitudeDataChannel = new DataChannel(
-								this.Name, CurrentAmplitudeDataChannelName, "Current amplitude", DataType.NumericalDouble, 2000);
+								this.Name, CurrentAmplitudeDataChannelName, "Current amplitude", DataType.NumericalDouble, DataChannelRefreshInterval);
 
 						CurrentAmplitudeDataChannel.IsDefault = true;
 

@@ -452,26 +452,26 @@ namespace PrisaDex
 
 				protected override void InstantiateDataChannels()
 				{
-						this.FrequencyDataChannel = new DataChannel(this.Name, Ke6221Driver.FrequencyDataChannelName, Ke6221Driver.FrequencyDataChannelName, DataType.Numerical, 2000);
+						this.FrequencyDataChannel = new DataChannel(this.Name, Ke6221Driver.FrequencyDataChannelName, Ke6221Driver.FrequencyDataChannelName, DataType.Numerical, DataChannelRefreshInterval);
 						this.DataChannels.Add(FrequencyDataChannel.ChannelName, FrequencyDataChannel);
 
-						this.PhaseDataChannel = new DataChannel(this.Name, Ke6221Driver.PhaseDataChannelName, Ke6221Driver.PhaseDataChannelName, DataType.Numerical, 2000);
+						this.PhaseDataChannel = new DataChannel(this.Name, Ke6221Driver.PhaseDataChannelName, Ke6221Driver.PhaseDataChannelName, DataType.Numerical, DataChannelRefreshInterval);
 						this.DataChannels.Add(PhaseDataChannel.ChannelName,PhaseDataChannel);
 
-						this.ShapeDataChannel = new DataChannel(this.Name, Ke6221Driver.ShapeDataChannelName, Ke6221Driver.ShapeDataChannelName, DataType.Text, 2000); 
+						this.ShapeDataChannel = new DataChannel(this.Name, Ke6221Driver.ShapeDataChannelName, Ke6221Driver.ShapeDataChannelName, DataType.Text, DataChannelRefreshInterval); 
 						this.DataChannels.Add(ShapeDataChannel.ChannelName, ShapeDataChannel);
 
 						CurrentAmplitudeDataChannel = new DataChannel(
-								this.Name, CurrentAmplitudeDataChannelName, "Current amplitude", DataType.NumericalDouble, 2000);
+								this.Name, CurrentAmplitudeDataChannelName, "Current amplitude", DataType.NumericalDouble, DataChannelRefreshInterval);
 						CurrentAmplitudeDataChannel.IsDefault = true;
 						this.DataChannels.Add(CurrentAmplitudeDataChannel.ChannelName, CurrentAmplitudeDataChannel);
 
 						CurrentDcOffsetDataChannel = new DataChannel(
-								this.Name, CurrentDcOffsetDataChannelName, "Current DC offset", DataType.NumericalDouble, 2000);
+								this.Name, CurrentDcOffsetDataChannelName, "Current DC offset", DataType.NumericalDouble, DataChannelRefreshInterval);
 						this.DataChannels.Add(CurrentDcOffsetDataChannel.ChannelName, CurrentDcOffsetDataChannel);
 
 						AcValueModeDataChannel = new DataChannel(
-								this.Name, AcValueModeDataChannelName, "AC Mode", DataType.Text, 2000);
+								this.Name, AcValueModeDataChannelName, "AC Mode", DataType.Text, DataChannelRefreshInterval);
 						this.DataChannels.Add(AcValueModeDataChannel.ChannelName, AcValueModeDataChannel);
 
 
