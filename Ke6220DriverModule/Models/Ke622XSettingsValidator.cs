@@ -18,9 +18,9 @@ namespace PrisaDex.Models
         private void BuildLimitsRules()
         {
             RuleFor(s => s.VoltageCompliance)
-                .InclusiveBetween(0.1, 105)
+                .InclusiveBetween(Ke622XSettingsBase.MinVoltageLimit, Ke622XSettingsBase.MaxVoltageLimit)
                 .When(s => s.ApplyVoltageCompliance)
-                .WithMessage(@"Voltage compliance (peak) must be between {0} V and {1} V".FormatWith(0.1, 105));
+                .WithMessage(@"Voltage compliance (peak) must be between {0} V and {1} V".FormatWith(Ke622XSettingsBase.MinVoltageLimit, Ke622XSettingsBase.MaxVoltageLimit));
         }
 
         private void BuildOutputRules()
@@ -33,12 +33,12 @@ namespace PrisaDex.Models
                 .WithMessage("Output Shape must be AC or DC");
 
             RuleFor(s => s.Frequency)
-                .InclusiveBetween(0.001, 100000)
-                .WithMessage(@"Frequency must be between {0} Hz and {1} Hz".FormatWith(0.001, 100000));
+                .InclusiveBetween(Ke622XSettingsBase.MinFrequencyLimit, Ke622XSettingsBase.MaxFrequencyLimit)
+                .WithMessage(@"Frequency must be between {0} Hz and {1} Hz".FormatWith(Ke622XSettingsBase.MinFrequencyLimit, Ke622XSettingsBase.MaxFrequencyLimit));
 
             RuleFor(s => s.Phase)
-                .InclusiveBetween(0, 360)
-                .WithMessage(@"Phase must be between {0} degrees and {1} degrees".FormatWith(0, 360));
+                .InclusiveBetween(Ke622XSettingsBase.MinPhase, Ke622XSettingsBase.MaxPhase)
+                .WithMessage(@"Phase must be between {0} degrees and {1} degrees".FormatWith(Ke622XSettingsBase.MinPhase, Ke622XSettingsBase.MaxPhase));
 
 
             RuleFor(s => s.CurrentAmplitude)
@@ -59,11 +59,11 @@ namespace PrisaDex.Models
                         ? MathHelper.FromRms(s.CurrentAmplitude)
                         : s.CurrentAmplitude;
 
-                    return currentAmplitude >= 2.0e-12 && currentAmplitude <= 0.105;
+                    return currentAmplitude >= Ke622XSettingsBase.AcCurrentFloor && currentAmplitude <= 0.105;
                 })
                 .When(s => s.ApplyCurrentAmplitude)
                 .When(s => !s.Shape.Equals(SourceShape.Dc))
-                .WithMessage(@"Peak Current must be between {0} A and {1} A when the output shape is set to AC".FormatWith(2.0e-12, 0.105));
+                .WithMessage(@"Peak Current must be between {0} A and {1} A when the output shape is set to AC".FormatWith(Ke622XSettingsBase.AcCurrentFloor, 0.105));
 
             RuleFor(c => new
             {
