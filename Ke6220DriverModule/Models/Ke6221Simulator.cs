@@ -9,8 +9,8 @@ namespace PrisaDex.Models
         public Ke6221Simulator(Ke622XSettingsBase settings)
             : base(settings)
         {
-            Frequency = 1000;
-            Phase = 180;
+            Frequency = Ke622XSettingsBase.DefaultFrequency;
+            Phase = Ke622XSettingsBase.DefaultPhase;
         }
 
         #endregion
