@@ -162,8 +162,8 @@ namespace PrisaDex.Models
                 }
                 else
                 {
-                    var Value = ScpiUtilities.ToScpi(value);
-                    Write("SOURce:CURRent:RANGe:AUTO " + Value);
+                    var scpiValue = ScpiUtilities.ToScpi(value);
+                    Write("SOURce:CURRent:RANGe:AUTO " + scpiValue);
                 }
 
                 RaisePropertyChanged(nameof(AutoRangeEnabled));
@@ -246,8 +246,8 @@ namespace PrisaDex.Models
                 }
                 else
                 {
-                    var Value = ScpiUtilities.ToScpi(value);
-                    Write("OUTPut:LTEarth " + Value);
+                    var scpiValue = ScpiUtilities.ToScpi(value);
+                    Write("OUTPut:LTEarth " + scpiValue);
                 }
 
                 RaisePropertyChanged(nameof(LowToEarthGround));
@@ -354,9 +354,9 @@ namespace PrisaDex.Models
                     return SimulatorBase.TriaxInnerShield;
                 }
 
-                var Response = Query("OUTPut:ISHield?").ToUpperInvariant();
+                var response = Query("OUTPut:ISHield?").ToUpperInvariant();
 
-                switch (Response)
+                switch (response)
                 {
                     case "OLOW":
                         return TriaxInnerShield.Olow;
@@ -365,7 +365,7 @@ namespace PrisaDex.Models
                         return TriaxInnerShield.Guarded;
 
                     default:
-                        throw new NotSupportedException("Unexpected response to OUTPut:IShield? of '" + Response + "'");
+                        throw new NotSupportedException("Unexpected response to OUTPut:IShield? of '" + response + "'");
                 }
             }
 
@@ -379,8 +379,8 @@ namespace PrisaDex.Models
                 }
                 else
                 {
-                    var Value = value == TriaxInnerShield.Guarded ? "GUARd" : "OLOW";
-                    Write("OUTPut:ISHield " + Value);
+                    var scpiValue = value == TriaxInnerShield.Guarded ? "GUARd" : "OLOW";
+                    Write("OUTPut:ISHield " + scpiValue);
                 }
 
                 RaisePropertyChanged(nameof(TriaxInnerShield));
@@ -513,8 +513,8 @@ namespace PrisaDex.Models
 
         public virtual void SetOutput(bool value)
         {
-            var Value = ScpiUtilities.ToScpi(value);
-            Write("OUTPut:STATe " + Value);
+            var scpiValue = ScpiUtilities.ToScpi(value);
+            Write("OUTPut:STATe " + scpiValue);
         }
 
         [Scriptable]
@@ -598,27 +598,27 @@ namespace PrisaDex.Models
 
         private string GetFinishOperationDescription()
         {
-            string FinishOperationDescription = string.Empty;
+            string finishOperationDescription = string.Empty;
 
             if (Ke622XSettingsBase.ApplyOutputEnabledAtFinish)
             {
-                FinishOperationDescription += Ke622XSettingsBase.OutputEnabledAtFinish ? "Enable output" : "Disable output";
+                finishOperationDescription += Ke622XSettingsBase.OutputEnabledAtFinish ? "Enable output" : "Disable output";
             }
 
             if (Ke622XSettingsBase.ApplyCurrentAmplitudeAtFinish)
             {
-                if (!string.IsNullOrEmpty(FinishOperationDescription))
+                if (!string.IsNullOrEmpty(finishOperationDescription))
                 {
-                    FinishOperationDescription += ", ";
+                    finishOperationDescription += ", ";
                 }
-                FinishOperationDescription += $"Go to {Ke622XSettingsBase.CurrentAmplitudeAtFinish} A";
+                finishOperationDescription += $"Go to {Ke622XSettingsBase.CurrentAmplitudeAtFinish} A";
             }
 
-            if (string.IsNullOrEmpty(FinishOperationDescription))
+            if (string.IsNullOrEmpty(finishOperationDescription))
             {
-                FinishOperationDescription = "No change to instrument";
+                finishOperationDescription = "No change to instrument";
             }
-            return FinishOperationDescription;
+            return finishOperationDescription;
         }
 
         private void DataChannelTimer_Tick(object sender, EventArgs e)
