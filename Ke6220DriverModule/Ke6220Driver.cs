@@ -107,7 +107,7 @@ namespace PrisaDex
 						get
 						{
 								// 100 kHz
-								return 1E5;
+								return Ke622XSettingsBase.MaxFrequencyLimit;
 						}
 				}
 
@@ -117,7 +117,7 @@ namespace PrisaDex
 						get
 						{
 								// 1 mHz
-								return 1e-3;
+								return Ke622XSettingsBase.MinFrequencyLimit;
 						}
 				}
 

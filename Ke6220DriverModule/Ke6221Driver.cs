@@ -181,7 +181,7 @@ namespace PrisaDex
 						get
 						{
 								// 100 kHz
-								return 1E5;
+								return Ke622XSettingsBase.MaxFrequencyLimit;
 						}
 				}
 
@@ -191,7 +191,7 @@ namespace PrisaDex
 						get
 						{
 								// 1 mHz
-								return 1e-3;
+								return Ke622XSettingsBase.MinFrequencyLimit;
 						}
 				}
 

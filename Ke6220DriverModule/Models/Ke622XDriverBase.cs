@@ -258,7 +258,7 @@ namespace PrisaDex.Models
         public double MaxCurrent => 105e-3;
 
         [Scriptable]
-        public double MaxVoltage => 105;
+        public double MaxVoltage => Ke622XSettingsBase.MaxVoltageLimit;
 
         [Scriptable]
         public bool OutputEnabled
