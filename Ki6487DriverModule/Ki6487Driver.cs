@@ -989,8 +989,7 @@ namespace PrisaDex
                     return default(ScpiUtilities.StatusRegister);
                 }
 
-                var status = Query<int>("*STB?");
-                return (ScpiUtilities.StatusRegister)status;
+                return (ScpiUtilities.StatusRegister)Query<int>("*STB?");
             }
         }
 
@@ -1161,8 +1160,7 @@ namespace PrisaDex
                     return;
                 }
 
-                string operand = value.ToScpi();
-                Write(":SYSTem:ZCORrect:STATe " + operand);
+                Write(":SYSTem:ZCORrect:STATe " + value.ToScpi());
             }
         }
 
