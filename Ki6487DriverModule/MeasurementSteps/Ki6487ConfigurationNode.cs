@@ -37,8 +37,7 @@ namespace PrisaDex.MeasurementSteps
         {
             get
             {
-                var name = DeviceMetadata.Count > 0 ? "'" + DeviceMetadata.First().Name + "' Configuration" : Name;
-                return name;
+                return DeviceMetadata.Count > 0 ? "'" + DeviceMetadata.First().Name + "' Configuration" : Name;
             }
         }
 

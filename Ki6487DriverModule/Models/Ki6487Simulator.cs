@@ -51,8 +51,7 @@ namespace PrisaDex.Models
 				}
 				
 				this.CurrentMeasurementAutoRangeEnabled = false;
-				var newRange = Ki6487Settings.GetClosestDesiredRangeValue(value);
-				this.currentMeasurementRange = newRange;
+				this.currentMeasurementRange = Ki6487Settings.GetClosestDesiredRangeValue(value);
 				this.MeasuredAmplitude = this.GetNewMeasuredAmplitude();
 			}
 		}

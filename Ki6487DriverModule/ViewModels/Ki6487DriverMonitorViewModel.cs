@@ -196,8 +196,7 @@ namespace PrisaDex.ViewModels
 
                 if (!CheckForFaults())
                 {
-                    var measure = model.MeasureFunction == MeasureFunction.Current ? "Current" : "Resistance";
-                    MonitorPaneTemplate.Status = measure;
+                    MonitorPaneTemplate.Status = model.MeasureFunction == MeasureFunction.Current ? "Current" : "Resistance";
                 }
             }
 
