@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using Prism.Ioc;
 using Prism.Regions;
-using Prism.Common;
 using MCSPlatformCommon.Interfaces;
 using PrisaDex.MCSPlatform.Utilities.ViewModels;
 using PrisaDex.MLInfrastructure.Interfaces;
@@ -16,7 +15,7 @@ namespace PrisaDex.ViewModels {
 
         public Ki6487SettingsViewModel (IEventAggregator eventAggregator, IUserPreferences userPreferences, IGlobalExecutionService globalExecutionService) : base (eventAggregator, globalExecutionService) {
             this.userPreferences = userPreferences;
-            MLInfrastructure.Utilities.AddWeakPropertyChangedHandler ((INotifyPropertyChanged)this.userPreferences, new System.EventHandler<PropertyChangedEventArgs> (UserPreferences_PropertyChanged));
+            MLInfrastructure.Utilities.AddWeakPropertyChangedHandler (this.userPreferences, UserPreferences_PropertyChanged);
         }
 
         public bool? ToggleFinishOperationsApplyIsChecked {
@@ -635,7 +634,7 @@ namespace PrisaDex.ViewModels {
             var logger = ContainerLocator.Container.Resolve<ILoggerFacade> ();
             logger.Log ("Ki6487SettingsViewModel.OnNavigatedTo()", MLInfrastructure.Enums.Category.Debug);
 
-            Settings = (Models.Ki6487Settings)((ParametersBase)navigationContext.Parameters) ["DeviceSettings"];
+            Settings = (Models.Ki6487Settings)navigationContext.Parameters ["DeviceSettings"];
             Title = Settings.Name + " Settings";
             RaisePropertyChanged (nameof (SupportsAc));
 
