@@ -89,18 +89,18 @@ namespace PrisaDex.Models
 		public double Read()
 		{
 			this.MeasuredAmplitude = this.GetNewMeasuredAmplitude();
-			var random = this.MeasuredAmplitude + this.GetNoise(this.MeasuredAmplitude * 0.001);
+			var current = this.MeasuredAmplitude + this.GetNoise(this.MeasuredAmplitude * 0.001);
 			if (this.MeasureFunction == MeasureFunction.Current)
 			{
-				return random;
+				return current;
 			}
 
-			if (!this.OutputEnabled || random == 0.0)
+			if (!this.OutputEnabled || current == 0.0)
 			{
 				return 0.0;
 			}
 
-			return this.VoltageAmplitude / random;
+			return this.VoltageAmplitude / current;
 		}
 
 		private double GetNewMeasuredAmplitude()
