@@ -125,9 +125,9 @@ namespace PrisaDex.ViewModels
 
                 switch (model.MeasurementRangeDataChannel.Value)
                 {
-                    case double amplitude:
+                    case double range:
                         units = model.MeasureFunction == MeasureFunction.Resistance ? "Ω" : "A";
-                        MeasurementRange = FormatValue(amplitude, model.MeasureFunction == MeasureFunction.Resistance ? 
+                        MeasurementRange = FormatValue(range, model.MeasureFunction == MeasureFunction.Resistance ? 
                             userPreferences.PreferredResistanceDigits : userPreferences.PreferredCurrentDigits, units);
                         RaisePropertyChanged(nameof(MeasurementRange));
                         break;
@@ -212,7 +212,7 @@ namespace PrisaDex.ViewModels
                 {
                     var status = model.MeasurementStatus;
 
-                    bool GetStatusString()
+                    bool CheckMeasurementStatus()
                     {
                         if ((status & Ki6487Driver.MeasurementStatusRegisterFlags.Compliance) > 0)
                         {
@@ -259,7 +259,7 @@ namespace PrisaDex.ViewModels
                         return false;
                     }
 
-                    faulted = GetStatusString();
+                    faulted = CheckMeasurementStatus();
                 }
 
                 if (faulted)
@@ -359,9 +359,9 @@ namespace PrisaDex.ViewModels
 
                 switch (model.SourceRangeDataChannel.Value)
                 {
-                    case double amplitude:
+                    case double range:
                         units = "V";
-                        SourceRange = FormatValue(amplitude, userPreferences.PreferredVoltageDigits, units);
+                        SourceRange = FormatValue(range, userPreferences.PreferredVoltageDigits, units);
                         RaisePropertyChanged(nameof(SourceRange));
                         break;
 
