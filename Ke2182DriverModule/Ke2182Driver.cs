@@ -330,10 +330,7 @@ namespace PrisaDex
                 }
                 if (IsSimulated)
                 {
-                    if (IsSimulated)
-                    {
-                        SimulatorSettings.SimulatedCommands[NplcScpi + "?"] = value.ToString(CultureInfo.InvariantCulture);
-                    }
+                    SimulatorSettings.SimulatedCommands[NplcScpi + "?"] = value.ToString(CultureInfo.InvariantCulture);
                     return;
                 }
                 string command = FormattableString.Invariant($"{NplcScpi} {value};*OPC?");
@@ -359,10 +356,7 @@ namespace PrisaDex
                 }
                 if (IsSimulated)
                 {
-                    if (IsSimulated)
-                    {
-                        SimulatorSettings.SimulatedCommands[DisplayDigitsScpi + "?"] = value.ToString();
-                    }
+                    SimulatorSettings.SimulatedCommands[DisplayDigitsScpi + "?"] = value.ToString();
                     return;
                 }
                 string command = $"{DisplayDigitsScpi} {value};*OPC?";
