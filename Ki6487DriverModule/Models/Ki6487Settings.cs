@@ -296,10 +296,6 @@ namespace PrisaDex.Models
 			             ApplyMedianFilterEnabled == o.ApplyMedianFilterEnabled &&
 			             MedianFilterRank == o.MedianFilterRank &&
 			             ApplyMedianFilterRank == o.ApplyMedianFilterRank &&
-			             ZeroCheckEnabled == o.ZeroCheckEnabled &&
-			             ApplyZeroCheckEnabled == o.ApplyZeroCheckEnabled &&
-			             ZeroCorrectionEnabled == o.ZeroCorrectionEnabled &&
-			             ApplyZeroCorrectionEnabled == o.ApplyZeroCorrectionEnabled &&
 			             ApplyAmplitudeAtFinish == o.ApplyAmplitudeAtFinish &&
 			             MathHelper.AreEqual(AmplitudeAtFinish, o.AmplitudeAtFinish) &&
 			             ApplyOutputEnabledAtFinish == o.ApplyOutputEnabledAtFinish &&

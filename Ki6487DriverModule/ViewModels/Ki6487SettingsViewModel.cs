@@ -483,7 +483,6 @@ namespace PrisaDex.ViewModels {
                     ApplyCurrentMeasurementRange &&
                     ApplyCurrentMeasurementAutoRangeLowerLimit &&
                     ApplyCurrentMeasurementAutoRangeUpperLimit &&
-                    ApplyCurrentMeasurementRange &&
                     ApplyEnableAnalogFilterDamping &&
                     ApplyDigitalFilterEnabled &&
                     ApplyDigitalFilterType &&
@@ -498,7 +497,6 @@ namespace PrisaDex.ViewModels {
                     !ApplyCurrentMeasurementRange &&
                     !ApplyCurrentMeasurementAutoRangeLowerLimit &&
                     !ApplyCurrentMeasurementAutoRangeUpperLimit &&
-                    !ApplyCurrentMeasurementRange &&
                     !ApplyEnableAnalogFilterDamping &&
                     !ApplyDigitalFilterEnabled &&
                     !ApplyDigitalFilterType &&
@@ -518,7 +516,6 @@ namespace PrisaDex.ViewModels {
                 ApplyCurrentMeasurementRange = val;
                 ApplyCurrentMeasurementAutoRangeLowerLimit = val;
                 ApplyCurrentMeasurementAutoRangeUpperLimit = val;
-                ApplyCurrentMeasurementRange = val;
                 ApplyEnableAnalogFilterDamping = val;
                 ApplyDigitalFilterEnabled = val;
                 ApplyDigitalFilterType = val;
@@ -534,7 +531,6 @@ namespace PrisaDex.ViewModels {
                 if (ApplyVoltageSourceRangeInVolts &&
                     ApplyVoltageSourceCurrentLimit &&
                     ApplyDisableOnCompliance &&
-                    ApplyVoltageSourceRangeInVolts &&
                     ApplyInterlockEnabled &&
                     ApplyVoltageAmplitude &&
                     ApplyOutputEnabled) {
